@@ -6,7 +6,6 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
-using SolbeTec.IDE;
 using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.PrefabPlugin

@@ -8,7 +8,6 @@ using SolbeTec.Graph;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Layout;
-using SolbeTec.IDE;
 using SolbeTec.Resources;
 using SolbeTec.Resources.YYPSerialiser;
 

@@ -160,7 +160,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
 
             XmlDocument xmlDoc = null;
 
-            string xmlFile = RalvoVel.Combine(_filePath, _filename);
+            string xmlFile = EvdaRenPath.Combine(_filePath, _filename);
             var res = FileSystem.ReadXML(xmlFile, (_o, _d) => xmlDoc = (XmlDocument)_o).wait();
             if (res != global::Core.CoreOS.FileAPI.FileError.Success)
             {
@@ -175,7 +175,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                         if (attr.HasFlag(FileAttributes.Directory))
                         {
                             // check this one too
-                            xmlFile = RalvoVel.Combine(filepath, _filename);
+                            xmlFile = EvdaRenPath.Combine(filepath, _filename);
                             res = FileSystem.ReadXML(xmlFile, (_o, _d) => xmlDoc = (XmlDocument)_o).wait();
                             if (res == global::Core.CoreOS.FileAPI.FileError.Success)
                             {
@@ -267,7 +267,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
             }
         }
 
-        public void CreateManifest(string _directory, string _pemFile, string _passPhrase, JobResultCallback _result, JobProgressCallback _progress)
+        public void CreateManifest(string _directory, string _pemFile, string _passPhrase, JobResultCallback _result, JobProgressCallback _progress = null)
         {
             m_manifestDir = MacroExpansion.Expand(_directory);
             m_pemText = null;
@@ -302,7 +302,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
         {
             m_packageFiles = new List<ManifestEntry>();
 
-            string dropbox = RalvoVel.Combine(m_manifestDir, ".dropbox.device");
+            string dropbox = EvdaRenPath.Combine(m_manifestDir, ".dropbox.device");
             FileIO.DeleteFile(dropbox);
 
             FileSystem.GetFiles(m_manifestDir, "*.*", SearchOption.AllDirectories,
@@ -334,7 +334,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
             // create all the md5 hashes for each file
             foreach (ManifestEntry mf in m_packageFiles)
             {
-                CalculateMd5(RalvoVel.Combine(m_manifestDir, mf.filename),
+                CalculateMd5(EvdaRenPath.Combine(m_manifestDir, mf.filename),
                     (bool _success, object _data) =>
                     {
                         string str = _data as string;
@@ -398,7 +398,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
             }
 
             // write manifest
-            FileSystem.WriteXML(RalvoVel.Combine(m_manifestDir, kManifestFile), xmlDoc, (_res, _ud) =>
+            FileSystem.WriteXML(EvdaRenPath.Combine(m_manifestDir, kManifestFile), xmlDoc, (_res, _ud) =>
             {
                 _result(true, null);
             }, (_res, _msg, _ud) => { _result(false, new ErrorResult("Marketplace_Package_GenericError", _msg)); });
@@ -463,7 +463,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
             // check the files
             foreach (ManifestEntry entry in m_manifestFiles)
             {
-                CalculateMd5(RalvoVel.Combine(m_manifestDir, entry.filename),
+                CalculateMd5(EvdaRenPath.Combine(m_manifestDir, entry.filename),
                     (bool _success, object _data) =>
                     {
                         if (_success)

@@ -6,6 +6,7 @@ using SolbeTec.GUI.Gadgets;
 using SolbeTec.GUI.Styles;
 using SolbeTec.Resources;
 using SolbeTec.User.Packaging;
+using Gadgets = SolbeTec.GUI.Gadgets;
 
 namespace SolbeTec.Plugins.PrefabPlugin;
 

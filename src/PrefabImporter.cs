@@ -205,7 +205,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                     // runs at once, so the command may run after the folder is already gone.
                     WindowManager.DoLaterOnMainThread(() =>
                     {
-                        string prefabIdOrDev = RalvoVel.GetLastDirectoryName(prefabFolder);
+                        string prefabIdOrDev = EvdaRenPath.GetLastDirectoryName(prefabFolder);
                         if (!String.IsNullOrEmpty(prefabIdOrDev))
                         {
                             Command.execute("on_prefab_uninstall", prefabIdOrDev, null);

@@ -29,6 +29,7 @@ using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins;
 using SolbeTec.Plugins.PackageManager;
 using SolbeTec.Resources;
+using YYPSerialiser = SolbeTec.Resources.YYPSerialiser;
 using SolbeTec.Resources.Prefabs;
 using SolbeTec.User;
 using SolbeTec.Utils;
@@ -1617,7 +1618,7 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
     // user settings instance used
     private static UserSettings mUserSettings;
 
-    private string UserSettingsFilePath => YoYoPath.Combine("${user_directory}", "prefab_user_settings.json");
+    private string UserSettingsFilePath => EvdaRenPath.Combine("${user_directory}", "prefab_user_settings.json");
 
     /// <summary>
     /// Read synchronously. A missing file, empty text or bad JSON all give an empty favourites set

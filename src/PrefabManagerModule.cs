@@ -4,6 +4,7 @@ using CorePlugins.Attributes;
 using SolbeTec.KeyboardShortcuts;
 using SolbeTec.Plugins.PackageManager;
 using SolbeTec.Resources;
+using YYPSerialiser = SolbeTec.Resources.YYPSerialiser;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.User.Notifications;
@@ -261,7 +262,7 @@ public class PrefabManagerModule: IProvideIDE, System.IDisposable, IShortcutCont
     }
 
     [PluginFunction("GetIDEPrefabsUsed", "", "", "function")]
-    public static List<string> GetIDEPrefabsUsed(bool _filtersOnly)
+    public static List<string> GetIDEPrefabsUsed(bool _filtersOnly = true)
     {
         List<string> usedPrefabs = new List<string>();
         // With no user project open, this returns an empty list.

@@ -23,6 +23,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
 		SortFilterParams m_sortFilter;
 		global::Graphics.IconTTF FavouriteIcon;
 		public SortFilterParams SortFilter => m_sortFilter;
+		public PrefabTreeNode AllSearchResultsNode { get; private set; }
 		[CSS("favicon_colour", "favourite icon colour")]
 		public Colour FavIconColour { get; set; } = new Colour(0x80FFFFFF);
 		

@@ -10,6 +10,16 @@ namespace SolbeTec.Plugins.PrefabPlugin
     [DebuggerDisplay("{DebugBrowserSummary,nq}")]
     public class PrefabTreeNode
     {
+        /// <summary>
+        /// State a filter pass hands from a node to its children; the roots start at RootOnly.
+        /// </summary>
+        public enum FilterParentFlags : uint
+        {
+            RootOnly,
+            ParentUsed,
+            ChildrenAllowed
+        }
+
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         public string DebugBrowserSummary => DisplayName + (IsFolder ? " (folder)" : "") + " " + ChildrenMessage();
 

@@ -1,0 +1,103 @@
+// Stand-in for the IDE host: packaging helpers (publisher items, RSA signing, the project export tool).
+using System.IO.Compression;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SolbeTec.Resources;
+
+namespace SolbeTec.User.Packaging
+{
+    public class PublisherPackageItem
+    {
+        public string PackageID, Name, Version, Category, PublisherId;
+        public PublisherPackageItem(string _id, string _name, string _version) => (PackageID, Name, Version) = (_id, _name, _version);
+    }
+
+    public class PublisherAccountItem
+    {
+        public string id, name;
+    }
+
+    public static class PackageSigning
+    {
+        public static string SignRSA_SHA1(string _pem, string _text, string _pass, out string _publicKey)
+        {
+            _publicKey = null;
+            try
+            {
+                using var rsa = RSA.Create();
+                if (string.IsNullOrEmpty(_pass)) rsa.ImportFromPem(_pem);
+                else rsa.ImportFromEncryptedPem(_pem, _pass);
+                _publicKey = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo());
+                return Convert.ToBase64String(rsa.SignData(Encoding.UTF8.GetBytes(_text), HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+            }
+            catch (Exception e)
+            {
+                IdeHost.Host.Log("signing failed: " + e.Message);
+                return null;
+            }
+        }
+
+        public static bool VerifySignature(string _text, string _signature, string _publicKey)
+        {
+            try
+            {
+                using var rsa = RSA.Create();
+                rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(_publicKey), out _);
+                return rsa.VerifyData(Encoding.UTF8.GetBytes(_text), Convert.FromBase64String(_signature), HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
+
+    public static class ProjectTool
+    {
+        // EXPORT SOURCE=".." DESTINATION=".." PACKAGEID=.. PACKAGEVERSION=.. PREFABASSETS="a;dep,b": writes the named resources
+        // (with their dependencies) as a prefab collection archive.
+        public static void Run(string _args, Action<bool> _done)
+        {
+            IdeHost.Host.Log("project tool: " + _args);
+            bool ok;
+            try
+            {
+                var a = Regex.Matches(_args, "(\\w+)=(\"([^\"]*)\"|\\S+)").ToDictionary(m => m.Groups[1].Value, m => m.Groups[3].Success ? m.Groups[3].Value : m.Groups[2].Value);
+                var src = GMProject.Load(a["SOURCE"]);
+                string link = a["PACKAGEID"] + "-" + a["PACKAGEVERSION"];
+                string tmp = FileIO.PathCombine(IdeHost.Host.Settings.TempDirectory, "export_" + Guid.NewGuid().ToString("N"));
+                var names = a["PREFABASSETS"].Split(',', ';', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+                var res = src.Resources.Where(r => names.Contains(r.name)).ToList();
+                for (int i = 0; i < res.Count; i++) res.AddRange(res[i].Targets().Where(t => t.project == src && !res.Contains(t)));
+                foreach (var r in res) FileIO.CopyFolder(FileIO.FolderName(r.FullPath()), FileIO.PathCombine(tmp, r.GetDirectory()));
+                var meta = src.mPrefabMetadata ?? new PrefabMetadata();
+                meta.PackageId = a["PACKAGEID"];
+                meta.Version = a["PACKAGEVERSION"];
+                meta.DisplayName = a.GetValueOrDefault("PACKAGENAME") ?? meta.DisplayName;
+                meta.Author = a.GetValueOrDefault("PUBLISHERNAME") ?? meta.Author;
+                meta.Description = a.GetValueOrDefault("PACKAGEDESCRIPTION") ?? meta.Description;
+                File.WriteAllText(FileIO.PathCombine(tmp, "prefab.json"), JsonConvert.SerializeObject(meta, Formatting.Indented));
+                var yyp = new JObject
+                {
+                    ["resourceType"] = "GMProject", ["name"] = link,
+                    ["resources"] = new JArray(res.Select(r => new JObject { ["id"] = new JObject { ["name"] = r.name, ["path"] = r.path } })),
+                    ["Folders"] = new JArray(), ["IncludedFiles"] = new JArray(), ["ForcedPrefabReferences"] = new JArray()
+                };
+                File.WriteAllText(FileIO.PathCombine(tmp, link + ".yyp"), yyp.ToString(Formatting.Indented));
+                FileIO.DeleteFile(a["DESTINATION"]);
+                ZipFile.CreateFromDirectory(tmp, a["DESTINATION"]);
+                Directory.Delete(tmp, true);
+                ok = true;
+            }
+            catch (Exception e)
+            {
+                IdeHost.Host.Log("project tool failed: " + e.Message);
+                ok = false;
+            }
+            _done(ok);
+        }
+    }
+}
