@@ -1096,16 +1096,19 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 		mIgnoreSelect = true;
 		var selection = _nodes.FirstOrDefault();
 
-		// if selection was clicked on the combo tree, we need to figure out what our current folder path should be
-		if (selection != null && IsPopupTree)
+		// a leaf selection shows the folder it sits in
+		if (selection != null)
 		{
 			if (!selection.IsFolder)
 			{
 				selection = selection.ParentNode;
-				NavigateToFolder(selection, false);
 			}
+			NavigateToFolder(selection, false);
+		}
 
-			// display the current folder name, hide the tree
+		// if selection was clicked on the combo tree, display the current folder name, hide the tree
+		if (selection != null && IsPopupTree)
+		{
 			mTreeComboLabel.Caption = selection?.DisplayName;
 			mTreePopup.DeactivatePopup();
 		}
