@@ -276,9 +276,9 @@ namespace SolbeTec.Plugins.PrefabPlugin
 
             if (_bSuccess)
             {
-                Log.WriteLine(eLog.Packaging, "Created package file: {0}", m_pkgFile);
+                Log.WriteLine(eLog.Packaging, "Created package file: {0}", m_localPackageSavePath);
 
-                StudioConsole.WriteLine(string.Format("Created package file: {0}", m_pkgFile));
+                StudioConsole.WriteLine(string.Format("Created package file: {0}", m_localPackageSavePath));
                 // The in-progress flag is cleared on both paths, so a failed export does not keep
                 // later calls from opening a new tab.
                 m_bPackageCreateInProgress = false;

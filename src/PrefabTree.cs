@@ -423,22 +423,22 @@ namespace SolbeTec.Plugins.PrefabPlugin
 				? (uint)PrefabTreeNode.FilterParentFlags.ParentUsed 
 				: (uint)PrefabTreeNode.FilterParentFlags.RootOnly;
 			
+			var filterList = new List<PrefabTreeNode>();
 			//need to make sure we expose all parent nodes of a used/favourited node
 			foreach (var node in _amalgamList)
 			{
+				var nodeFlags = parentFlags;
 				var checkNode = node;
 				while (checkNode != null)
 				{
 					if (PrefabLibraryModule.IsItemFavourited(checkNode))
 					{
-						parentFlags = (uint)PrefabTreeNode.FilterParentFlags.ChildrenAllowed;
+						nodeFlags = (uint)PrefabTreeNode.FilterParentFlags.ChildrenAllowed;
 					}
 					checkNode = checkNode.ParentNode;
 				}
+				buildFilterList(new[] { node }, filterList, nodeFlags);
 			}
-			
-			var filterList = new List<PrefabTreeNode>();
-			buildFilterList(_amalgamList, filterList, parentFlags);
 			
 			return filterList.ToImmutableArray();
 		}

@@ -69,22 +69,37 @@ namespace SolbeTec.User.Packaging
                 var src = GMProject.Load(a["SOURCE"]);
                 string link = a["PACKAGEID"] + "-" + a["PACKAGEVERSION"];
                 string tmp = FileIO.PathCombine(IdeHost.Host.Settings.TempDirectory, "export_" + Guid.NewGuid().ToString("N"));
-                var names = a["PREFABASSETS"].Split(',', ';', StringSplitOptions.RemoveEmptyEntries).ToHashSet();
+                var entries = a["PREFABASSETS"].Split(',', StringSplitOptions.RemoveEmptyEntries).Select(e => e.Split(';')).ToList();
+                var names = entries.SelectMany(e => e).ToHashSet();
                 var res = src.Resources.Where(r => names.Contains(r.name)).ToList();
                 for (int i = 0; i < res.Count; i++) res.AddRange(res[i].Targets().Where(t => t.project == src && !res.Contains(t)));
                 foreach (var r in res) FileIO.CopyFolder(FileIO.FolderName(r.FullPath()), FileIO.PathCombine(tmp, r.GetDirectory()));
-                var meta = src.mPrefabMetadata ?? new PrefabMetadata();
-                meta.PackageId = a["PACKAGEID"];
-                meta.Version = a["PACKAGEVERSION"];
-                meta.DisplayName = a.GetValueOrDefault("PACKAGENAME") ?? meta.DisplayName;
-                meta.Author = a.GetValueOrDefault("PUBLISHERNAME") ?? meta.Author;
-                meta.Description = a.GetValueOrDefault("PACKAGEDESCRIPTION") ?? meta.Description;
+                var files = src.IncludedFiles.Where(f => names.Contains(f.name)).ToList();
+                foreach (var f in files)
+                {
+                    Directory.CreateDirectory(FileIO.PathCombine(tmp, f.filePath));
+                    File.Copy(FileIO.PathCombine(src.pathToProjectFolder, f.filePath, f.name), FileIO.PathCombine(tmp, f.filePath, f.name));
+                }
+                var folders = new List<GMFolder>();
+                foreach (var r in res)
+                    for (var f = r.parent as GMFolder; f != null && !folders.Contains(f); f = f.parent as GMFolder) folders.Add(f);
+                // Exports: each named resource with the dependencies listed after it; dependencies alone are private.
+                var old = src.mPrefabMetadata?.Exports ?? new();
+                var meta = new PrefabMetadata { PackageId = a["PACKAGEID"], Version = a["PACKAGEVERSION"], DisplayName = a.GetValueOrDefault("PACKAGENAME"), Author = a.GetValueOrDefault("PUBLISHERNAME"), Description = a.GetValueOrDefault("PACKAGEDESCRIPTION") };
+                foreach (var r in res.Where(r => names.Contains(r.name)))
+                {
+                    var e = entries.FirstOrDefault(x => x[0] == r.name);
+                    var o = old.FirstOrDefault(x => x.AssetName == r.name);
+                    string folder = r.parent is GMFolder pf ? Path.ChangeExtension(pf.path, null).Substring("folders/".Length) : "";
+                    meta.Exports.Add(new PrefabExportMetadata { AssetName = r.name, ResourceType = r.resourceType, DisplayName = o?.DisplayName ?? r.name, Description = o?.Description, FolderPath = o?.FolderPath ?? folder, ImageFileName = o?.ImageFileName ?? r.name + ".png", IsDependency = e == null, Dependencies = e?.Skip(1).ToList() ?? new() });
+                }
                 File.WriteAllText(FileIO.PathCombine(tmp, "prefab.json"), JsonConvert.SerializeObject(meta, Formatting.Indented));
                 var yyp = new JObject
                 {
                     ["resourceType"] = "GMProject", ["name"] = link,
                     ["resources"] = new JArray(res.Select(r => new JObject { ["id"] = new JObject { ["name"] = r.name, ["path"] = r.path } })),
-                    ["Folders"] = new JArray(), ["IncludedFiles"] = new JArray(), ["ForcedPrefabReferences"] = new JArray()
+                    ["Folders"] = new JArray(folders.Select(f => new JObject { ["name"] = f.name, ["folderPath"] = f.path })),
+                    ["IncludedFiles"] = new JArray(files.Select(f => new JObject { ["name"] = f.name, ["filePath"] = f.filePath })), ["ForcedPrefabReferences"] = new JArray()
                 };
                 File.WriteAllText(FileIO.PathCombine(tmp, link + ".yyp"), yyp.ToString(Formatting.Indented));
                 FileIO.DeleteFile(a["DESTINATION"]);

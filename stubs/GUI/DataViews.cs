@@ -366,17 +366,23 @@ namespace SolbeTec.GUI.Gadgets
             SelectedNodes.Clear();
         }
 
+        // A double click's first click selects the node too.
         public string Act(string _verb, TreeViewNode _node)
         {
-            if (_verb == "dblclick")
+            Select(new List<TreeViewNode> { _node });
+            if (_verb != "dblclick")
             {
-                _node.OnMouseLeftDoubleClick.Throw(0f, 0f, eMouseButtons.MouseLeft);
-                return "double-clicked";
+                return "selected";
             }
-            SelectedNode = _node;
-            SelectedNodes = new List<TreeViewNode> { _node };
-            OnSelectedNodesChanged.Throw(SelectedNodes.ToList());
-            return "selected";
+            _node.OnMouseLeftDoubleClick.Throw(0f, 0f, eMouseButtons.MouseLeft);
+            return "double-clicked";
+        }
+
+        public void Select(List<TreeViewNode> _nodes)
+        {
+            SelectedNode = _nodes[0];
+            SelectedNodes = _nodes;
+            OnSelectedNodesChanged.Throw(_nodes.ToList());
         }
     }
 

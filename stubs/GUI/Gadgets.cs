@@ -228,7 +228,8 @@ namespace SolbeTec.GUI.Gadgets
 
     public class TextBox : GUIBase
     {
-        public string Text = "";
+        string mText = "";
+        public string Text { get => mText; set => mText = value ?? ""; }
         public bool ReadOnly;
         public Colour TextColour = Colour.White;
         public override string ShownText => Text;

@@ -230,6 +230,10 @@ namespace IdeHost
         static string Describe(GUIBase _g)
         {
             var s = _g is GridCell gc ? $"cell {gc.Col},{gc.Row}" : _g.GetType().Name;
+            if (_g is GridCell { parent: Grid gr } zc && gr.GridRowLayout.ElementAtOrDefault(zc.Row) is { Mode: eGridLayoutMode.Pixels, Value: 0 })
+            {
+                s += " (zero height)";
+            }
             if (_g.LayoutID != null)
             {
                 s += " #" + _g.LayoutID.Name;
@@ -246,9 +250,21 @@ namespace IdeHost
             {
                 s += " (pressed)";
             }
+            if (_g is Window w and not PopupWindow && (w.Left.Value != 0 || w.Top.Value != 0))
+            {
+                s += $" at {w.Left},{w.Top} {w.Width}x{w.Height}";
+            }
+            if (_g is Button { IconColour: not null } ib)
+            {
+                s += " icon " + ib.IconColour;
+            }
             if (_g.RequestDisabled || _g.Deactivated)
             {
                 s += " (disabled)";
+            }
+            if (_g is TextBox { ReadOnly: true })
+            {
+                s += " (read-only)";
             }
             if (_g is TreeViewNode n && Ancestors(n).OfType<TreeView>().FirstOrDefault()?.SelectedNodes.Contains(n) == true)
             {
@@ -381,6 +397,10 @@ namespace IdeHost
         public static string Type(string _id, string _text)
         {
             var g = Find(_id);
+            if (g is TextBox { ReadOnly: true })
+            {
+                throw new InvalidOperationException(_id + " is read-only");
+            }
             if (g is TextBox t)
             {
                 t.Text = _text;
@@ -424,21 +444,40 @@ namespace IdeHost
 
         public static string Node(string _verb, string _name)
         {
+            // several names: select them all in their data tree (as with a held key), then act on the first
+            var rows = _name.Contains(',') ? _name.Split(',').Select(n => FindRow("node", n.Trim())).ToList() : null;
+            var tree = rows?[0].view;
+            if (tree != null && rows.All(r => r.view == tree))
+            {
+                tree.SelectOnly(rows.Select(r => r.item).ToList());
+                return $"selected {_name}" + (_verb == "click" ? "" : ": " + tree.Act(_verb, rows[0].item));
+            }
             var (v, item) = FindRow("node", _name);
             if (v != null)
             {
                 return $"{_verb} {_name}: {v.Act(_verb, item)}";
             }
+            var (t, nodes) = TreeNodes(new[] { _name });
+            return $"{_verb} {_name}: {t.Act(_verb, nodes[0])}";
+        }
+
+        // Nodes of one tree by text, front-most window first; "#<tree id> " before the first name picks the tree.
+        static (TreeView tree, List<TreeViewNode> nodes) TreeNodes(string[] _names)
+        {
+            var id = _names[0].StartsWith('#') ? _names[0].Split(' ', 2) : null;
+            var names = _names.Select((n, i) => i == 0 && id != null ? id[1] : n.Trim()).ToList();
             foreach (var w in Windows().AsEnumerable().Reverse())
             {
-                var n = w.Walk().OfType<TreeViewNode>().FirstOrDefault(n => n.ShownText == _name);
-                var tree = n == null ? null : Ancestors(n).OfType<TreeView>().FirstOrDefault();
-                if (tree != null)
+                foreach (var t in w.Walk().OfType<TreeView>().Where(t => id == null || "#" + t.LayoutID?.Name == id[0]))
                 {
-                    return $"{_verb} {_name}: {tree.Act(_verb, n)}";
+                    var nodes = names.Select(n => t.RootNode.Walk().OfType<TreeViewNode>().FirstOrDefault(x => x.ShownText == n)).ToList();
+                    if (!nodes.Contains(null))
+                    {
+                        return (t, nodes);
+                    }
                 }
             }
-            throw new InvalidOperationException("no node: " + _name);
+            throw new InvalidOperationException("no node: " + string.Join(",", _names));
         }
 
         static IEnumerable<GUIBase> Ancestors(GUIBase _g)
@@ -466,6 +505,17 @@ namespace IdeHost
         {
             var rows = _items.Select(i => FindRow("item", i)).ToList();
             var v = rows[0].view;
+            if (v == null)
+            {
+                // Tree nodes: selected in their tree, then dropped on the tree that takes drags from it.
+                var (t, nodes) = TreeNodes(_items);
+                var target = Windows().SelectMany(w => w.Walk()).OfType<ResourceSelectorTreeView>().FirstOrDefault(d => d.DropSource == t && d.AcceptDraggedNodes)
+                    ?? throw new InvalidOperationException("no tree takes drags from " + _items[0]);
+                t.Select(nodes);
+                Host.Log("dropped: " + string.Join(", ", _items));
+                target.OnDrop();
+                return "dragged " + string.Join(", ", _items);
+            }
             if (rows.Any(r => r.view == null || r.view != v))
             {
                 throw new InvalidOperationException("items not in one list: " + string.Join(",", _items));
@@ -481,6 +531,8 @@ namespace IdeHost
             WindowManager.DraggingActive = true;
             var names = string.Join(", ", list.Select(x => (x.Tag as SolbeTec.Resources.ResourceBase)?.name ?? RowText(x)));
             Host.Log("dropped: " + names);
+            // The accepting target is the open game, which then references each dropped resource.
+            list.Select(x => x.Tag).OfType<SolbeTec.Resources.ResourceBase>().ToList().ForEach(r => SolbeTec.Resources.ProjectInfo.Current?.AddForcedPrefabReference(r));
             WindowManager.DraggingActive = false;
             WindowManager.OnEndDrag.Throw(list, true);
             return "dragged " + names;

@@ -44,8 +44,9 @@ namespace IdeHost
         {
             foreach (var p in PackageMan.Installed())
             {
-                var f = PackageFileLocator.GetFilesWithExtension(p, ".yymps")
-                    .FirstOrDefault(x => Path.GetFileNameWithoutExtension(x).Equals(_id, StringComparison.OrdinalIgnoreCase));
+                // A full "<PackageId>-<Version>" or a plain package id (any version).
+                var f = PackageFileLocator.GetFilesWithExtension(p, ".yymps").FirstOrDefault(x => Path.GetFileNameWithoutExtension(x) is var n
+                    && (n.Equals(_id, StringComparison.OrdinalIgnoreCase) || n.LastIndexOf('-') > 0 && n[..n.LastIndexOf('-')].Equals(_id, StringComparison.OrdinalIgnoreCase)));
                 if (f != null)
                 {
                     _package = p;

@@ -78,6 +78,10 @@ namespace IdeHost
                 });
             }
             Plugins.Unload();
+            if (ProjectInfo.Current?.isDirty == true)
+            {
+                ProjectInfo.Current.Save();
+            }
             return 0;
         }
 

@@ -31,6 +31,13 @@ namespace IdeHost
         }
     }
 
+    // Trace output goes to the output log.
+    class LogTrace : System.Diagnostics.TraceListener
+    {
+        public override void Write(string _m) => Host.Log(_m);
+        public override void WriteLine(string _m) => Host.Log(_m);
+    }
+
     public static class Host
     {
         public static HostSettings Settings = new();
@@ -40,6 +47,10 @@ namespace IdeHost
         {
             Settings = HostSettings.Load(_settingsFile);
             Directory.SetCurrentDirectory(Settings.SettingsDir);
+            if (!System.Diagnostics.Trace.Listeners.OfType<LogTrace>().Any())
+            {
+                System.Diagnostics.Trace.Listeners.Add(new LogTrace());
+            }
             foreach (var d in new[] { Settings.UserDirectory, Settings.TempDirectory })
             {
                 if (d != null)

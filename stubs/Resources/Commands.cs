@@ -35,12 +35,26 @@ namespace SolbeTec.Resources.ExecutableCommandFramework
             File.WriteAllBytes(_path, _data());
         });
 
-        public static IExecutableCommand CreateFolder(string _path) => ExecutableCommand.Of(() => $"Create folder '{_path}'", () => Directory.CreateDirectory(_path));
+        public static IExecutableCommand CreateFolder(string _path)
+        {
+            bool made = false;
+            return new ExecutableCommand
+            {
+                Describe = () => $"Create folder '{_path}'",
+                Run = () => { made = !Directory.Exists(_path); Directory.CreateDirectory(_path); },
+                Undo = () => { if (made && !Directory.EnumerateFileSystemEntries(_path).Any()) Directory.Delete(_path); }
+            };
+        }
     }
 
     public static class FileWatcherCommands
     {
-        public static IExecutableCommand DisableWatchingOf(GMProject _p, GMProject _owner) => ExecutableCommand.Of(() => $"Stop watching {_p.name}", () => { });
+        public static IExecutableCommand DisableWatchingOf(GMProject _p, GMProject _owner) => new ExecutableCommand
+        {
+            Describe = () => $"Stop watching {_p.name}",
+            Run = () => { },
+            Undo = () => IdeHost.Host.Log($"Watch {_p.name}")
+        };
         public static IExecutableCommand EnableWatchingOf(GMProject _p, GMProject _owner) => ExecutableCommand.Of(() => $"Watch {_p.name}", () => { });
     }
 

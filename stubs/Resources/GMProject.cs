@@ -106,6 +106,7 @@ namespace SolbeTec.Resources
         {
             if (ForcedPrefabProjectReferences.Remove(_r))
             {
+                ForcedLinks.RemoveAll(l => l.link == _r.project.PackageIdAndVersionLink && l.path == (_r is GMProject ? null : _r.path));
                 SetDirty();
                 RemoteResourceTracker.Changed();
             }
@@ -182,6 +183,10 @@ namespace SolbeTec.Resources
                 ? new JObject { ["link"] = c.PackageIdAndVersionLink }
                 : new JObject { ["name"] = r.name, ["path"] = r.path, ["link"] = r.project.PackageIdAndVersionLink }));
             File.WriteAllText(pathToYYP, Json.ToString(Formatting.Indented));
+            if (mPrefabMetadata != null && !IsCollection)
+            {
+                File.WriteAllText(FileIO.PathCombine(dir, "prefab.json"), JsonConvert.SerializeObject(mPrefabMetadata, Formatting.Indented));
+            }
             isDirty = false;
             IdeHost.Host.Log($"saved project {pathToYYP}");
         }

@@ -226,13 +226,18 @@ namespace SolbeTec.Resources
     {
         public static readonly Dictionary<string, string> Effects = new();
 
-        // Effect collections are named io.gamemaker.gm_effect_<name> / gm_filter_<name>.
+        // Effect collections are io.gamemaker.gm<effectType>-<version>, effectType _effect_<name> / _filter_<name>.
         public static void LoadFilterEffects(string _folder)
         {
             var n = FileIO.GetFileName(_folder ?? "");
             if (n.StartsWith("io.gamemaker.gm_effect") || n.StartsWith("io.gamemaker.gm_filter"))
             {
-                lock (Effects) Effects[n.Substring(14).Split('-')[0]] = _folder;
+                string type = n.Substring(15).Split('-')[0];
+                lock (Effects)
+                {
+                    if (Effects.GetValueOrDefault(type) != _folder) IdeHost.Host.Log("room effect loaded: " + type);
+                    Effects[type] = _folder;
+                }
             }
         }
 
@@ -240,7 +245,11 @@ namespace SolbeTec.Resources
         {
             lock (Effects)
             {
-                foreach (var k in Effects.Where(e => !Directory.Exists(e.Value)).Select(e => e.Key).ToList()) Effects.Remove(k);
+                foreach (var k in Effects.Where(e => !Directory.Exists(e.Value)).Select(e => e.Key).ToList())
+                {
+                    Effects.Remove(k);
+                    IdeHost.Host.Log("room effect dropped: " + k);
+                }
             }
         }
 

@@ -76,12 +76,12 @@ namespace SolbeTec.Resources
             l.ForEach(a => a());
         }
 
-        // The prefab resources the open game links to (transitively) and its forced references.
+        // The prefab resources the open game links to (transitively) and its forced resource references (not whole collections).
         public static ImmutableArray<ResourceBase> GetRemoteResources(object _interested)
         {
             var game = ProjectInfo.UserProject;
             if (game == null) return ImmutableArray<ResourceBase>.Empty;
-            var found = new List<ResourceBase>(game.ForcedPrefabProjectReferences);
+            var found = game.ForcedPrefabProjectReferences.Where(r => r is not GMProject).ToList();
             var todo = new Queue<ResourceBase>(game.Resources.Concat(found));
             var seen = new HashSet<ResourceBase>(todo);
             while (todo.Count > 0)
