@@ -97,7 +97,7 @@ public class LibraryWindowTests
         Assert.Contains("\"AssetBrowser_SortAZ\" [ ]", s[1]);
         Assert.Contains("\"AssetBrowser_SortZA\" [x]", s[1]);
         Assert.Equal("Zone,scr_area", Items(s[1]));
-        Assert.Contains("node 0 \"Shapes\" (selected)\n            node 0 \"Misc\"\n            node 0 \"Effects\"", s[1]);
+        Assert.Contains("node 0 \"Shapes\" (selected) (collapsed)\n            node 0 \"Misc\"\n            node 0 \"Effects\"", s[1]);
         // unchecking the active sort keeps it checked
         Assert.Contains("\"AssetBrowser_SortZA\" [x]", s[2]);
         Assert.Equal("Shapes,Misc,Effects", Items(s[2]));

@@ -12,7 +12,7 @@ public class StartTests
         string output = data.Run("event open_prefab_library", "show", "node click Shapes", "show", "event open_prefab_library", "show");
 
         Assert.Contains("Window \"Prefab Library - Available Prefabs\"", output);
-        Assert.Contains("node 0 \"Shapes\"", output);
+        Assert.Contains("node 0 \"Shapes\" (collapsed)", output);
         Assert.Contains("node 0 \"Effects\"", output);
         Assert.Contains("item \"Effects\"", output);
         Assert.Contains("AssetBrowser_ItemCountPlural 2", output);
@@ -20,6 +20,7 @@ public class StartTests
         Assert.Contains("item \"Round\"", output);
         Assert.Contains("item \"scr_area\"", output);
         Assert.Contains("plug-in loaded: PrefabPlugin", output);
+        Assert.EndsWith("log: plug-in unloaded: PrefabPlugin\n", output);
         Assert.DoesNotContain("Exception", output);
         // a second open focuses the one window
         Assert.Single(System.Text.RegularExpressions.Regex.Matches(output.Split("> show").Last(), "Window \"Prefab Library"));

@@ -6,7 +6,6 @@ namespace SolbeTec.Core.Utils
 {
     public enum eLog
     {
-        Log,
         DEBUG,
         WARNING,
         ERROR,
@@ -38,9 +37,7 @@ namespace SolbeTec.Core.Utils
     {
         public enum IDEMessageType
         {
-            Info,
-            Warning,
-            Error
+            Warning
         }
 
         public static void ShowDebugInfo(string _text) => Host.Log("debug: " + _text);

@@ -52,7 +52,6 @@ namespace SolbeTec.Core.Utils
     [Flags]
     public enum eMouseButtons
     {
-        None = 0,
         MouseLeft = 1,
         MouseRight = 2,
         Right = MouseRight,
@@ -163,7 +162,6 @@ namespace Core.CoreOS.Graphics
     [Flags]
     public enum RendererTextureFlags
     {
-        None = 0,
         Clamp = 1,
         Linear = 2,
     }
@@ -171,7 +169,6 @@ namespace Core.CoreOS.Graphics
     [Flags]
     public enum RendererTextureMode
     {
-        None = 0,
         Minification = 1,
         Magnification = 2,
     }

@@ -9,6 +9,7 @@ namespace SolbeTec.GUI.Gadgets
         void ApplyRefresh();
         List<(object item, int depth, GUIBase gadget)> Rows { get; }
         bool IsSelected(object _item);
+        bool Collapsed(object _item);
         string Act(string _verb, object _item);
         void SelectOnly(List<object> _items);
         string Kind { get; }
@@ -41,7 +42,6 @@ namespace SolbeTec.GUI.Gadgets
         public Func<List<T>, ContextMenu> GetContextMenu;
         public bool MultiSelect, EnterKeySimulatesMouseDown, ShowDefaultContextMenuItems = true;
         public string ExpandedIconStyle, CollapsedIconStyle;
-        public T AllSearchResultsNode { get; set; }
         public DataTree.eNodeMouseDownHandling NodeMouseDownHandling;
         public WeakEventStruct<Action<T, eMouseButtons>> OnNodeMouseUp = new(), OnNodeMouseDown = new();
         public WeakEventStruct<Action<T>> OnSelectedByKey = new();
@@ -200,6 +200,8 @@ namespace SolbeTec.GUI.Gadgets
         public List<(object item, int depth, GUIBase gadget)> Rows => Shown.Select(s => ((object)s.node, s.depth, mGadgets.GetValueOrDefault(s.node))).ToList();
 
         public bool IsSelected(object _item) => SelectedItems.Contains(_item);
+
+        public bool Collapsed(object _item) => !IsFiltered && !ExpandedNodes.Contains((T)_item) && Kids((T)_item)?.Any(k => !mHideLeaves || Kids(k)?.Any() == true) == true;
 
         public string Act(string _verb, object _item)
         {
@@ -496,6 +498,8 @@ namespace SolbeTec.GUI.Gadgets.Inspector
         public List<(object item, int depth, GUIBase gadget)> Rows => mItems.Select((t, i) => ((object)t, 0, i < mPool.Count ? mPool[i] : null)).ToList();
 
         public bool IsSelected(object _item) => SelectedItems.Contains(_item);
+
+        public bool Collapsed(object _item) => false;
 
         public string Act(string _verb, object _item)
         {

@@ -19,7 +19,6 @@ namespace SolbeTec.GUI.Gadgets
     [Flags]
     public enum eWindowFlags
     {
-        None = 0,
         Resizable = 1,
         Moveable = 2,
         CloseButton = 4,
@@ -255,14 +254,12 @@ namespace SolbeTec.GUI.Gadgets
 
     public class ZoomSlider : GUIBase
     {
-        public int ZoomFactor = 100;
         public WeakEventStruct<Action<int>> OnZoomFactorChange = new();
     }
 
     [Flags]
     public enum eImageFlags
     {
-        None = 0,
         CENTRE_X_TO_FIT = 1,
         CENTRE_Y_TO_FIT = 2,
     }
@@ -360,7 +357,6 @@ namespace SolbeTec.GUI.Gadgets
     [Flags]
     public enum eScrollPanelFlags
     {
-        None = 0,
         DrawHorizontalSeparatorLines = 1,
         eScrollPanelFlags_AutoScrollHideVerticalBar = 2,
         eScrollPanelFlags_HorizontalBar = 4,

@@ -111,8 +111,6 @@ namespace IdeHost
             }
         }
 
-        public static void RunFrame() => Frame();
-
         static bool Frame()
         {
             WindowManager.MainThread = Environment.CurrentManagedThreadId;
@@ -322,7 +320,7 @@ namespace IdeHost
                 }
                 foreach (var r in rows)
                 {
-                    _w.WriteLine($"{inner}{v.Kind} {(v.Kind == "node" ? r.depth + " " : "")}\"{string.Join(" | ", r.gadget?.Walk().Select(x => x.ShownText).Where(t => !string.IsNullOrEmpty(t)) ?? new string[0])}\"{(v.IsSelected(r.item) ? " (selected)" : "")}");
+                    _w.WriteLine($"{inner}{v.Kind} {(v.Kind == "node" ? r.depth + " " : "")}\"{string.Join(" | ", r.gadget?.Walk().Select(x => x.ShownText).Where(t => !string.IsNullOrEmpty(t)) ?? new string[0])}\"{(v.IsSelected(r.item) ? " (selected)" : "")}{(v.Collapsed(r.item) ? " (collapsed)" : "")}");
                     PrintDrawn(_w, r.gadget, inner);
                 }
                 return;

@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Text.RegularExpressions;
-using CorePlugins;
 using SolbeTec;
 using SolbeTec.Core.Utils.Preferences;
 using SolbeTec.GUI;
@@ -18,13 +17,6 @@ namespace IdeHost
     public static class Start
     {
         static TextWriter sOut;
-
-        public static int Main(string[] _args)
-        {
-            var dll = Path.Combine(AppContext.BaseDirectory, _args.Length > 1 ? _args[1] : "PrefabPlugin.dll");
-            var entry = Assembly.LoadFrom(dll).GetTypes().First(t => typeof(IPlugin).IsAssignableFrom(t) && !t.IsAbstract);
-            return Run(_args.Length > 0 ? _args[0] : "settings.json", entry, Console.In, Console.Out);
-        }
 
         public static int Run(string _settingsPath, Type _entryPointType, TextReader _input, TextWriter _output)
         {
@@ -82,6 +74,7 @@ namespace IdeHost
             {
                 ProjectInfo.Current.Save();
             }
+            Host.TakeLog().ForEach(l => _output.WriteLine("log: " + l));
             return 0;
         }
 

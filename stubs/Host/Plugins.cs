@@ -45,6 +45,7 @@ namespace IdeHost
         public static void Unload()
         {
             sPlugin?.Unload();
+            Host.Log("plug-in unloaded: " + sPlugin?.Name);
             sPlugin = null;
         }
 
