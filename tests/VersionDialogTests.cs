@@ -263,7 +263,7 @@ public class VersionDialogTests
         // the load option unticks the reinstalls and Apply then loads
         string output = data.Run("click Try re-installing com.gone-1.0.0", "click load_ignoring_nulls_checkbox", "show", "click apply_button", "show");
         Assert.Contains("CheckBox \"Try re-installing com.gone-1.0.0\" [ ]", output);
-        Assert.Contains("CheckBox #load_ignoring_nulls_checkbox [x]", output);
+        Assert.Contains("CheckBox #load_ignoring_nulls_checkbox \"MissingLinksDialog_LoadIgnoringLinks\" [x]", output);
         Assert.Contains("log: missing links: load", output);
 
         // a failed reinstall is listed, then the project closes

@@ -337,7 +337,7 @@ namespace IdeHost
             foreach (var w in Windows().AsEnumerable().Reverse())
             {
                 var all = w.Walk().ToList();
-                var g = all.FirstOrDefault(x => x.LayoutID?.Name == _id) ?? all.FirstOrDefault(x => x.ShownText == _id && x is not Window);
+                var g = all.FirstOrDefault(x => x.LayoutID?.Name == _id) ?? all.Where(x => x.ShownText == _id && x is not Window).OrderBy(x => x is Button or CheckBox ? 0 : 1).FirstOrDefault();
                 if (g != null)
                 {
                     return g;
