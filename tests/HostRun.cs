@@ -52,6 +52,19 @@ sealed class TestData : IDisposable
         return name;
     }
 
+    /// <summary>Packs an installed collection's folder into _dir as "<name>.yymps"; the folder goes unless _keep.</summary>
+    public string Archive(string _collection, string _dir, bool _keep = false)
+    {
+        string file = Path(_dir + "/" + _collection + ".yymps");
+        Directory.CreateDirectory(Path(_dir));
+        System.IO.Compression.ZipFile.CreateFromDirectory(Path("prefabs/" + _collection), file);
+        if (!_keep)
+        {
+            Directory.Delete(Path("prefabs/" + _collection), true);
+        }
+        return file;
+    }
+
     /// <summary>Runs the example host on this folder with the console lines given; returns what it printed.</summary>
     public string Run(params string[] _lines)
     {

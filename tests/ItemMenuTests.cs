@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.RegularExpressions;
 
 namespace PrefabPlugin.Tests;
@@ -20,7 +19,7 @@ public class ItemMenuTests
     static void Store(TestData _data, string _collection, string _name, string _displayName)
     {
         _data.Write("store/" + _name + "/package.json", "{\"name\":\"" + _name + "\",\"displayName\":\"" + _displayName + "\"}");
-        ZipFile.CreateFromDirectory(_data.Path("prefabs/" + _collection), _data.Path("store/" + _name + "/" + _collection + ".yymps"));
+        _data.Archive(_collection, "store/" + _name, true);
     }
 
     static string Menu(string _output) => _output.Split("ContextMenu").Last().Split("> ")[0];

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.RegularExpressions;
 
 namespace PrefabPlugin.Tests;
@@ -8,12 +7,7 @@ public class PrefabManagerTests
     /// <summary>A .yymps archive of a one-object collection, written into _dir; returns its path.</summary>
     static string Yymps(TestData _data, string _dir, string _id, string _displayName, string _object)
     {
-        string name = _data.Collection(_id, "1.0.0", _displayName, "Tester", _object + ":GMObject:");
-        string file = _data.Path(_dir + "/" + name + ".yymps");
-        Directory.CreateDirectory(_data.Path(_dir));
-        ZipFile.CreateFromDirectory(_data.Path("prefabs/" + name), file);
-        Directory.Delete(_data.Path("prefabs/" + name), true);
-        return file;
+        return _data.Archive(_data.Collection(_id, "1.0.0", _displayName, "Tester", _object + ":GMObject:"), _dir);
     }
 
     /// <summary>A package folder (package.json) at _dir, for the store or for `package update`.</summary>

@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Text.RegularExpressions;
 using IdeHost;
 using SolbeTec.GUI;
@@ -33,9 +32,7 @@ public class VersionDialogTests
     static void Stored(TestData _data, string _id, bool _broken = false)
     {
         string name = _data.Collection(_id, "1.0.0", _id, "a", "obj_circle:GMObject:");
-        Directory.CreateDirectory(_data.Path("store/pkg"));
-        ZipFile.CreateFromDirectory(_data.Path("prefabs/" + name), _data.Path("store/pkg/" + name + ".yymps"));
-        Directory.Delete(_data.Path("prefabs/" + name), true);
+        _data.Archive(name, "store/pkg");
         _data.Write("store/pkg/package.json", "{\"name\":\"pkg\",\"displayName\":\"Pkg\",\"dependencies\":[]}");
         if (_broken)
         {
