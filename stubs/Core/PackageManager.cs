@@ -2,6 +2,7 @@
 using IdeHost;
 using Newtonsoft.Json.Linq;
 using SolbeTec.Core.Utils;
+using SolbeTec.Resources;
 
 namespace SolbeTec.Plugins.PackageManager
 {
@@ -82,6 +83,8 @@ namespace SolbeTec.Plugins.PackageManager
             return list;
         }
 
+        internal static InstalledPackage Find(string _name) => Installed().FirstOrDefault(p => p.Name == _name) ?? throw new Exception("no installed package " + _name);
+
         static InstalledPackage Read(string _dir)
         {
             var j = JObject.Parse(File.ReadAllText(Path.Combine(_dir, "package.json")));
@@ -124,12 +127,7 @@ namespace SolbeTec.Plugins.PackageManager
             {
                 Directory.Delete(dest, true);
             }
-            foreach (var f in Directory.GetFiles(src.Folder, "*", SearchOption.AllDirectories))
-            {
-                string to = Path.Combine(dest, Path.GetRelativePath(src.Folder, f));
-                Directory.CreateDirectory(Path.GetDirectoryName(to));
-                File.Copy(f, to);
-            }
+            FileIO.CopyFolder(src.Folder, dest);
             var pkg = Read(dest);
             OnPackageCompleteUpdate.Throw(new UpdatePackagesResult { Success = true, Package = Info(pkg), Source = Store });
             return "package installed: " + pkg.Name;
@@ -137,7 +135,7 @@ namespace SolbeTec.Plugins.PackageManager
 
         internal static string Uninstall(string _name)
         {
-            var pkg = Installed().FirstOrDefault(p => p.Name == _name) ?? throw new Exception("no installed package " + _name);
+            var pkg = Find(_name);
             if (OnUninstallPackageBegin.Throw(Store, pkg).Contains(false))
             {
                 return "package uninstall refused: " + _name;

@@ -94,13 +94,9 @@ namespace SolbeTec.User.Packaging
                     meta.Exports.Add(new PrefabExportMetadata { AssetName = r.name, ResourceType = r.resourceType, DisplayName = o?.DisplayName ?? r.name, Description = o?.Description, FolderPath = o?.FolderPath ?? folder, ImageFileName = o?.ImageFileName ?? r.name + ".png", IsDependency = e == null, Dependencies = e?.Skip(1).ToList() ?? new() });
                 }
                 File.WriteAllText(FileIO.PathCombine(tmp, "prefab.json"), JsonConvert.SerializeObject(meta, Formatting.Indented));
-                var yyp = new JObject
-                {
-                    ["resourceType"] = "GMProject", ["name"] = link,
-                    ["resources"] = new JArray(res.Select(r => new JObject { ["id"] = new JObject { ["name"] = r.name, ["path"] = r.path } })),
-                    ["Folders"] = new JArray(folders.Select(f => new JObject { ["name"] = f.name, ["folderPath"] = f.path })),
-                    ["IncludedFiles"] = new JArray(files.Select(f => new JObject { ["name"] = f.name, ["filePath"] = f.filePath })), ["ForcedPrefabReferences"] = new JArray()
-                };
+                var yyp = new JObject { ["resourceType"] = "GMProject", ["name"] = link };
+                GMProject.WriteLists(yyp, res, folders, files);
+                yyp["ForcedPrefabReferences"] = new JArray();
                 File.WriteAllText(FileIO.PathCombine(tmp, link + ".yyp"), yyp.ToString(Formatting.Indented));
                 FileIO.DeleteFile(a["DESTINATION"]);
                 ZipFile.CreateFromDirectory(tmp, a["DESTINATION"]);

@@ -128,6 +128,9 @@ namespace SolbeTec.GUI.Gadgets
 
         IEnumerable<T> Kids(T _n) => GetNodeChildren?.Invoke(_n);
 
+        // Unfiltered, a node is shown unless leaves are hidden and it has no children.
+        bool Visible(T _n) => !mHideLeaves || Kids(_n)?.Any() == true;
+
         List<(T node, int depth)> Shown
         {
             get
@@ -160,7 +163,7 @@ namespace SolbeTec.GUI.Gadgets
                     {
                         foreach (var n in Sorted(_l).ToList())
                         {
-                            if (mHideLeaves && Kids(n)?.Any() != true)
+                            if (!Visible(n))
                             {
                                 continue;
                             }
@@ -201,7 +204,7 @@ namespace SolbeTec.GUI.Gadgets
 
         public bool IsSelected(object _item) => SelectedItems.Contains(_item);
 
-        public bool Collapsed(object _item) => !IsFiltered && !ExpandedNodes.Contains((T)_item) && Kids((T)_item)?.Any(k => !mHideLeaves || Kids(k)?.Any() == true) == true;
+        public bool Collapsed(object _item) => !IsFiltered && !ExpandedNodes.Contains((T)_item) && Kids((T)_item)?.Any(Visible) == true;
 
         public string Act(string _verb, object _item)
         {
@@ -225,9 +228,7 @@ namespace SolbeTec.GUI.Gadgets
             OnNodeMouseUp.Throw(n, button);
             if (button == eMouseButtons.MouseRight)
             {
-                var menu = GetContextMenu?.Invoke(SelectedItems.ToList());
-                menu?.ActivateMenuAtMousePos(this);
-                return menu == null ? "no context menu" : "context menu opened";
+                return ContextMenu.Open(GetContextMenu?.Invoke(SelectedItems.ToList()), this);
             }
             return "selected";
         }
@@ -519,9 +520,7 @@ namespace SolbeTec.GUI.Gadgets.Inspector
             OnItemMouseUp.Throw(item, button);
             if (button == eMouseButtons.MouseRight)
             {
-                var menu = GetContextMenu?.Invoke(SelectedItems.ToList());
-                menu?.ActivateMenuAtMousePos(this);
-                return menu == null ? "no context menu" : "context menu opened";
+                return ContextMenu.Open(GetContextMenu?.Invoke(SelectedItems.ToList()), this);
             }
             return "selected";
         }

@@ -47,7 +47,9 @@ namespace SolbeTec.GUI
         {
             get
             {
-                float pw = parent == null ? 800 : parent.RelativeContentRect.w, ph = parent == null ? 600 : parent.RelativeContentRect.h;
+                // The parent's rectangle once (asking for it per axis doubles the work at each level up).
+                var p = parent?.RelativeContentRect;
+                float pw = p?.w ?? 800, ph = p?.h ?? 600;
                 return new rect(Left.ToPixels(pw), Top.ToPixels(ph), Width.ToPixels(pw), Height.ToPixels(ph));
             }
         }

@@ -455,9 +455,16 @@ namespace SolbeTec.GUI.Gadgets
 
         public MenuEntry AddLocalisedEntry(string _key, Action _a) => Add(new MenuEntry { LocalisedLabel = _key, OnChosen = _a });
 
-        public MenuEntry AddLocalisedCheckBoxEntry(string _key, bool _checked, Action<bool> _a) => Add(new MenuEntry { LocalisedLabel = _key, CheckBox = new CheckBox(), OnChecked = _a }.WithCheck(_checked));
+        public MenuEntry AddLocalisedCheckBoxEntry(string _key, bool _checked, Action<bool> _a) => Add(new MenuEntry { LocalisedLabel = _key, CheckBox = MenuCheckBox(_checked), OnChecked = _a });
 
-        public MenuEntry AddCheckBoxEntry(string _label, bool _checked, Action<bool> _a) => Add(new MenuEntry { Label = _label, CheckBox = new CheckBox(), OnChecked = _a }.WithCheck(_checked));
+        public MenuEntry AddCheckBoxEntry(string _label, bool _checked, Action<bool> _a) => Add(new MenuEntry { Label = _label, CheckBox = MenuCheckBox(_checked), OnChecked = _a });
+
+        static CheckBox MenuCheckBox(bool _checked)
+        {
+            var c = new CheckBox();
+            c.SetChecked(_checked);
+            return c;
+        }
 
         public void AddSeparator() => Add(new MenuEntry { IsSeparator = true });
 
@@ -465,6 +472,13 @@ namespace SolbeTec.GUI.Gadgets
         {
             WindowManager.Raise(this);
             OnActiveStateChange.Throw(true);
+        }
+
+        // A right click's menu, if the view gives one, opened at the mouse; says which.
+        internal static string Open(ContextMenu _menu, GUIBase _owner)
+        {
+            _menu?.ActivateMenuAtMousePos(_owner);
+            return _menu == null ? "no context menu" : "context menu opened";
         }
 
         public void Deactivate()
@@ -491,15 +505,6 @@ namespace SolbeTec.GUI.Gadgets
                 e.OnChosen?.Invoke();
             }
             return "chose " + _text;
-        }
-    }
-
-    static class MenuEntryExtensions
-    {
-        public static MenuEntry WithCheck(this MenuEntry _e, bool _checked)
-        {
-            _e.CheckBox.SetChecked(_checked);
-            return _e;
         }
     }
 

@@ -219,6 +219,12 @@ namespace IdeHost
             {
                 _w.WriteLine("notification: " + n);
             }
+            PrintLog(_w);
+        }
+
+        // The output log lines since they were last printed.
+        public static void PrintLog(TextWriter _w)
+        {
             foreach (var l in Host.TakeLog())
             {
                 _w.WriteLine("log: " + l);
@@ -346,17 +352,8 @@ namespace IdeHost
             throw new InvalidOperationException("no gadget: " + _id);
         }
 
-        static bool Disabled(GUIBase _g)
-        {
-            for (; _g != null; _g = _g.parent)
-            {
-                if (_g.RequestDisabled || _g.Deactivated)
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
+        // Disabled itself or inside a disabled gadget.
+        static bool Disabled(GUIBase _g) => Ancestors(_g).Prepend(_g).Any(g => g.RequestDisabled || g.Deactivated);
 
         public static string Click(string _id)
         {
@@ -514,7 +511,7 @@ namespace IdeHost
                 target.OnDrop();
                 return "dragged " + string.Join(", ", _items);
             }
-            if (rows.Any(r => r.view == null || r.view != v))
+            if (rows.Any(r => r.view != v))
             {
                 throw new InvalidOperationException("items not in one list: " + string.Join(",", _items));
             }

@@ -4,6 +4,7 @@ using SolbeTec.Core.Utils;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins.PackageManager;
 using SolbeTec.Resources;
+using SolbeTec.Resources.YYPSerialiser.LinkSwizzle;
 
 namespace IdeHost
 {
@@ -46,7 +47,7 @@ namespace IdeHost
             {
                 // A full "<PackageId>-<Version>" or a plain package id (any version).
                 var f = PackageFileLocator.GetFilesWithExtension(p, ".yymps").FirstOrDefault(x => Path.GetFileNameWithoutExtension(x) is var n
-                    && (n.Equals(_id, StringComparison.OrdinalIgnoreCase) || n.LastIndexOf('-') > 0 && n[..n.LastIndexOf('-')].Equals(_id, StringComparison.OrdinalIgnoreCase)));
+                    && (n.Equals(_id, StringComparison.OrdinalIgnoreCase) || ChangeLinkApplicator.IdOf(n).Equals(_id, StringComparison.OrdinalIgnoreCase)));
                 if (f != null)
                 {
                     _package = p;

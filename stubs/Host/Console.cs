@@ -74,7 +74,7 @@ namespace IdeHost
             {
                 ProjectInfo.Current.Save();
             }
-            Host.TakeLog().ForEach(l => _output.WriteLine("log: " + l));
+            Screen.PrintLog(_output);
             return 0;
         }
 
@@ -100,7 +100,6 @@ namespace IdeHost
             switch (w[0])
             {
                 case "show":
-                    Frames.RunUntilIdle();
                     Screen.Show(sOut);
                     return null;
                 case "event":
@@ -186,7 +185,7 @@ namespace IdeHost
             }
             if (_t == typeof(InstalledPackage))
             {
-                return PackageMan.Installed().FirstOrDefault(p => p.Name == _a) ?? throw new Exception("no installed package " + _a);
+                return PackageMan.Find(_a);
             }
             throw new Exception("cannot convert '" + _a + "' to " + _t.Name);
         }

@@ -112,8 +112,11 @@ namespace SolbeTec.Resources
             }
         }
 
-        public IEnumerable<ResourceBase> GetResources(ContainerSorting _s) =>
-            Folders.Concat(Resources).Where(r => r.parent == this).OrderBy(r => r is GMFolder ? 0 : 1).ThenBy(r => r.name, StringComparer.OrdinalIgnoreCase);
+        public IEnumerable<ResourceBase> GetResources(ContainerSorting _s) => ChildrenOf(this);
+
+        // The folders and resources directly under _parent (this project or one of its folders), folders first, then by name.
+        internal IEnumerable<ResourceBase> ChildrenOf(ResourceBase _parent) =>
+            Folders.Concat(Resources).Where(r => r.parent == _parent).OrderBy(r => r is GMFolder ? 0 : 1).ThenBy(r => r.name, StringComparer.OrdinalIgnoreCase);
 
         public List<ResourceBase> GetResourcesByType<T>() => Resources.Where(r => r is T).ToList();
 
@@ -176,9 +179,7 @@ namespace SolbeTec.Resources
                 r.dirty = false;
             }
             Json["name"] = name;
-            Json["resources"] = new JArray(Resources.Select(r => new JObject { ["id"] = new JObject { ["name"] = r.name, ["path"] = r.path } }));
-            Json["Folders"] = new JArray(Folders.Select(f => new JObject { ["name"] = f.name, ["folderPath"] = f.path }));
-            Json["IncludedFiles"] = new JArray(IncludedFiles.Select(f => new JObject { ["name"] = f.name, ["filePath"] = f.filePath }));
+            WriteLists(Json, Resources, Folders, IncludedFiles);
             Json["ForcedPrefabReferences"] = new JArray(ForcedPrefabProjectReferences.Select(r => r is GMProject c
                 ? new JObject { ["link"] = c.PackageIdAndVersionLink }
                 : new JObject { ["name"] = r.name, ["path"] = r.path, ["link"] = r.project.PackageIdAndVersionLink }));
@@ -189,6 +190,14 @@ namespace SolbeTec.Resources
             }
             isDirty = false;
             IdeHost.Host.Log($"saved project {pathToYYP}");
+        }
+
+        // The .yyp's lists of resources, folders and included files.
+        internal static void WriteLists(JObject _yyp, IEnumerable<ResourceBase> _res, IEnumerable<GMFolder> _folders, IEnumerable<GMIncludedFile> _files)
+        {
+            _yyp["resources"] = new JArray(_res.Select(r => new JObject { ["id"] = new JObject { ["name"] = r.name, ["path"] = r.path } }));
+            _yyp["Folders"] = new JArray(_folders.Select(f => new JObject { ["name"] = f.name, ["folderPath"] = f.path }));
+            _yyp["IncludedFiles"] = new JArray(_files.Select(f => new JObject { ["name"] = f.name, ["filePath"] = f.filePath }));
         }
 
         public void Delete()
@@ -258,9 +267,10 @@ namespace SolbeTec.Resources
                 }
                 copy.name = n;
                 IdempotentCreateFoldersForPath(i.AssetBrowserPath).AddResource(copy);
-                FileIO.CopyFolder(FileIO.FolderName(src.FullPath()), FileIO.FolderName(copy.FullPath()));
-                File.Delete(FileIO.PathCombine(FileIO.FolderName(copy.FullPath()), FileIO.GetFileName(src.path)));
-                File.Delete(FileIO.PathCombine(FileIO.FolderName(copy.FullPath()), "yy.ghost.origin"));
+                string to = FileIO.FolderName(copy.FullPath());
+                FileIO.CopyFolder(FileIO.FolderName(src.FullPath()), to);
+                File.Delete(FileIO.PathCombine(to, FileIO.GetFileName(src.path)));
+                File.Delete(FileIO.PathCombine(to, "yy.ghost.origin"));
                 AddResourceToStorage(copy, true, true);
                 made.Add(copy);
             }

@@ -42,7 +42,7 @@ namespace SolbeTec.Resources
 
         public virtual bool isPrefabSelectable => true;
         public string DebugBrowserSummary => $"{resourceType} {name} ({project?.name})";
-        public static string ToUnixSeparators(string _p) => _p?.Replace('\\', '/');
+        public static string ToUnixSeparators(string _p) => FileIO.ResourceReferencePath(_p);
 
         // Directory of the .yy relative to its project folder, e.g. "objects/obj_x".
         public string GetDirectory() => FileIO.FolderName(path) ?? "";
@@ -175,8 +175,7 @@ namespace SolbeTec.Resources
             _res.dirty = true;
         }
 
-        public IEnumerable<ResourceBase> GetResources(ContainerSorting _s) =>
-            project.Folders.Concat(project.Resources).Where(r => r.parent == this).OrderBy(r => r is GMFolder ? 0 : 1).ThenBy(r => r.name, StringComparer.OrdinalIgnoreCase);
+        public IEnumerable<ResourceBase> GetResources(ContainerSorting _s) => project.ChildrenOf(this);
     }
 
     public static class ProjectInfo

@@ -40,7 +40,8 @@ namespace IdeHost
         {
             foreach (var r in Service.AllProjects().SelectMany(x => x.Resources))
             {
-                foreach (var (o, l) in r.Refs().ToList().Where(x => _broken.Any(b => b.ReferrerPath == r.FullPath() && b.ResourceSymbolicLink.path == x.link.path && b.ResourceSymbolicLink.link == x.link.link)))
+                string referrer = r.FullPath();
+                foreach (var (o, l) in r.Refs().ToList().Where(x => _broken.Any(b => b.ReferrerPath == referrer && b.ResourceSymbolicLink.path == x.link.path && b.ResourceSymbolicLink.link == x.link.link)))
                 {
                     o.Replace(Newtonsoft.Json.Linq.JValue.CreateNull());
                     r.dirty = true;

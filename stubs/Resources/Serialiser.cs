@@ -74,8 +74,7 @@ namespace SolbeTec.Resources.YYPSerialiser
         {
             var have = FindCollection(_link);
             if (have != null) return have;
-            string dir = new[] { _current?.LocalPrefabsPath, _paths?.EnvironmentPackagesFolderPath }.Where(r => r != null)
-                .Select(r => FileIO.PathCombine(r, _link)).FirstOrDefault(d => File.Exists(FileIO.PathCombine(d, _link + ".yyp")));
+            string dir = CollectionFolder(_current?.LocalPrefabsPath, _paths, _link);
             if (dir == null)
             {
                 _errors.Add(new PrefabLocatorException(_link));
@@ -91,6 +90,11 @@ namespace SolbeTec.Resources.YYPSerialiser
             p.ResolveForced();
             return p;
         }
+
+        // The folder of collection <id>-<version> under the first prefab root holding it (the local prefabs folder, then the environment one), or null.
+        internal static string CollectionFolder(string _localPrefabs, PrefabCentralPaths _paths, string _link) =>
+            new[] { _localPrefabs, _paths?.EnvironmentPackagesFolderPath }.Where(r => r != null)
+                .Select(r => FileIO.PathCombine(r, _link)).FirstOrDefault(d => File.Exists(FileIO.PathCombine(d, _link + ".yyp")));
 
         // Finds <id>-<version> under the local prefabs folder, then the environment one, loads it and what it links to,
         // and calls back before returning.
@@ -187,7 +191,7 @@ namespace SolbeTec.Resources.YYPSerialiser.LinkSwizzle
 {
     public static class ChangeLinkApplicator
     {
-        static string IdOf(string _link) => _link.Contains('-') ? _link.Substring(0, _link.LastIndexOf('-')) : _link;
+        internal static string IdOf(string _link) => _link.Contains('-') ? _link.Substring(0, _link.LastIndexOf('-')) : _link;
 
         // Rewrites every "link" in the project's .yyp and .yy files (not its prefabs folder); returns how many changed.
         public static int RewriteLinks(string _yypPath, string _fileName, Func<string, string> _map)
@@ -216,7 +220,8 @@ namespace SolbeTec.Resources.YYPSerialiser.LinkSwizzle
 
         public static Func<string, string> Redirect(string _from, string _to) => l => l == _from ? _to : IdOf(l) == _from ? _to + l.Substring(_from.Length) : null;
 
-        static (bool, int) Try(Func<int> _f)
+        // Runs a rewrite; a failure is logged as "<_what> failed" and counts nothing.
+        internal static (bool, int) Try(string _what, Func<int> _f)
         {
             try
             {
@@ -224,7 +229,7 @@ namespace SolbeTec.Resources.YYPSerialiser.LinkSwizzle
             }
             catch (Exception e)
             {
-                IdeHost.Host.Log("link change failed: " + e.Message);
+                IdeHost.Host.Log(_what + " failed: " + e.Message);
                 return (false, 0);
             }
         }
@@ -232,28 +237,17 @@ namespace SolbeTec.Resources.YYPSerialiser.LinkSwizzle
         // Points every link to any version of the package at <packageId>-<version> when that collection is installed.
         public static (bool, int) ApplyLinkChange(string _yypPath, PrefabCentralPaths _paths, string _packageId, string _target)
         {
-            bool found = new[] { FileIO.PathCombine(FileIO.FolderName(_yypPath), "prefabs"), _paths.EnvironmentPackagesFolderPath }
-                .Any(r => File.Exists(FileIO.PathCombine(r, _target, _target + ".yyp")));
-            return found ? Try(() => RewriteLinks(_yypPath, null, l => IdOf(l) == _packageId ? _target : null)) : (false, 0);
+            bool found = Service.CollectionFolder(FileIO.PathCombine(FileIO.FolderName(_yypPath), "prefabs"), _paths, _target) != null;
+            return found ? Try("link change", () => RewriteLinks(_yypPath, null, l => IdOf(l) == _packageId ? _target : null)) : (false, 0);
         }
 
-        public static (bool, int) ApplyLinkChangeByDirectScan(string _yypPath, string _from, string _to) => Try(() => RewriteLinks(_yypPath, null, Redirect(_from, _to)));
+        public static (bool, int) ApplyLinkChangeByDirectScan(string _yypPath, string _from, string _to) => Try("link change", () => RewriteLinks(_yypPath, null, Redirect(_from, _to)));
     }
 
     public static class ChangeGhostLinkApplicator
     {
-        public static (bool, int) ApplyGhostLinkChange(string _yypPath, string _from, string _to)
-        {
-            try
-            {
-                return (true, ChangeLinkApplicator.RewriteLinks(_yypPath, "yy.ghost.origin", ChangeLinkApplicator.Redirect(_from, _to)));
-            }
-            catch (Exception e)
-            {
-                IdeHost.Host.Log("ghost link change failed: " + e.Message);
-                return (false, 0);
-            }
-        }
+        public static (bool, int) ApplyGhostLinkChange(string _yypPath, string _from, string _to) =>
+            ChangeLinkApplicator.Try("ghost link change", () => ChangeLinkApplicator.RewriteLinks(_yypPath, "yy.ghost.origin", ChangeLinkApplicator.Redirect(_from, _to)));
     }
 }
 
