@@ -196,8 +196,8 @@ namespace SolbeTec.Plugins.PrefabPlugin
 
             // The stored name must match the renamed host name, which may differ from the prefab's
             // name after de-duplication.
-            if (rec.ContainsFieldName("name"))
-                rec.Replace("name", GMString.Of(redirectedLink.name));
+            if (rec.ContainsFieldName("%Name"))
+                rec.Replace("%Name", GMString.Of(redirectedLink.name));
 
             //
             // First - convert all relative links to absolute form - must happen in the original source tree, in order

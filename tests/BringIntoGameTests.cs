@@ -23,17 +23,17 @@ public class BringIntoGameTests
         string[] res = { "scripts/scr_b", "objects/obj_a", "objects/obj_e", "sprites/spr_d" };
         data.Write(k + "com.test.kit-1.0.0.yyp", "{\"resourceType\":\"GMProject\",\"name\":\"com.test.kit-1.0.0\",\"Folders\":[],\"resources\":["
             + string.Join(",", res.Select(r => $"{{\"id\":{{\"name\":\"{r.Split('/')[1]}\",\"path\":\"{r}/{r.Split('/')[1]}.yy\"}}}}")) + "]}");
-        data.Write(k + "scripts/scr_b/scr_b.yy", "{\"resourceType\":\"GMScript\",\"name\":\"scr_b\",\"tags\":[]}");
-        data.Write(k + "objects/obj_a/obj_a.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_a\",\"tags\":[],\"eventList\":[],"
+        data.Write(k + "scripts/scr_b/scr_b.yy", "{\"resourceType\":\"GMScript\",\"%Name\":\"scr_b\",\"tags\":[]}");
+        data.Write(k + "objects/obj_a/obj_a.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_a\",\"tags\":[],\"eventList\":[],"
             + "\"spriteId\":{\"name\":\"spr_d\",\"path\":\"sprites/spr_d/spr_d.yy\"},\"uses\":{\"name\":\"scr_b\",\"path\":\"scripts/scr_b/scr_b.yy\"}}");
-        data.Write(k + "objects/obj_e/obj_e.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_e\",\"tags\":[],\"eventList\":[],"
+        data.Write(k + "objects/obj_e/obj_e.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_e\",\"tags\":[],\"eventList\":[],"
             + "\"parentObjectId\":{\"name\":\"obj_a\",\"path\":\"objects/obj_a/obj_a.yy\"}}");
-        data.Write(k + "sprites/spr_d/spr_d.yy", "{\"resourceType\":\"GMSprite\",\"name\":\"spr_d\",\"tags\":[],\"frames\":[{\"name\":\"f0\"}]}");
+        data.Write(k + "sprites/spr_d/spr_d.yy", "{\"resourceType\":\"GMSprite\",\"%Name\":\"spr_d\",\"tags\":[],\"frames\":[{\"name\":\"f0\"}]}");
         data.Write(k + "sprites/spr_d/f0.png", "png");
         foreach (var g in _gameResources)
         {
             var (name, kind, dir) = (g.Split(':')[0], g.Split(':')[1], g.Split(':')[2]);
-            data.Write($"Game/{dir}/{name}/{name}.yy", $"{{\"resourceType\":\"{kind}\",\"name\":\"{name}\",\"tags\":[],\"eventList\":[]}}");
+            data.Write($"Game/{dir}/{name}/{name}.yy", $"{{\"resourceType\":\"{kind}\",\"%Name\":\"{name}\",\"tags\":[],\"eventList\":[]}}");
         }
         data.Game(string.Join(",", _gameResources.Select(g => $"{{\"id\":{{\"name\":\"{g.Split(':')[0]}\",\"path\":\"{g.Split(':')[2]}/{g.Split(':')[0]}/{g.Split(':')[0]}.yy\"}}}}")));
         return data;
@@ -82,7 +82,8 @@ public class BringIntoGameTests
         Assert.Equal("folders/com.test.kit-1.0.0/Kit.yy", (string)a["parent"]["path"]);
         Assert.Equal("scripts/scr_b1/scr_b1.yy", (string)a["uses"]["path"]);
         Assert.Null(a["uses"]["link"]);
-        Assert.Equal("scr_b1", (string)Json(data, "scripts/scr_b1/scr_b1.yy")["name"]);
+        Assert.Equal("scr_b1", (string)Json(data, "scripts/scr_b1/scr_b1.yy")["%Name"]);
+        Assert.Contains("log: selected resources: scr_b1\n", data.Run("command set_selected_resources scr_b1").Replace("\r", ""));
         // dependencies go under the chosen path's first folder, their files copied
         Assert.Equal("folders/com.test.kit-1.0.0.yy", (string)Json(data, "sprites/spr_d/spr_d.yy")["parent"]["path"]);
         Assert.True(File.Exists(data.Path("Game/sprites/spr_d/f0.png")));
@@ -118,15 +119,17 @@ public class BringIntoGameTests
 
         // obj_a is taken in the game: its ghost becomes obj_a1, and obj_e's link follows it
         var a = Json(data, "objects/obj_a1/obj_a1.yy");
-        Assert.Equal("obj_a1", (string)a["name"]);
+        Assert.Equal("obj_a1", (string)a["%Name"]);
         Assert.Equal("objects/obj_a", (string)Json(data, "objects/obj_a1/yy.ghost.origin")["path"]);
         var e = Json(data, "objects/obj_e/obj_e.yy")["parentObjectId"];
         Assert.Equal(("obj_a1", "objects/obj_a1/obj_a1.yy", null), ((string)e["name"], (string)e["path"], (string)e["link"]));
         // scr_b and spr_d remain prefab links, made absolute
         Assert.Equal(("scripts/scr_b/scr_b.yy", "com.test.kit-1.0.0"), ((string)a["uses"]["path"], (string)a["uses"]["link"]));
         Assert.Equal("com.test.kit-1.0.0", (string)a["spriteId"]["link"]);
-        Assert.Equal("obj_a", (string)Json(data, "objects/obj_a/obj_a.yy")["name"]);
+        Assert.Equal("obj_a", (string)Json(data, "objects/obj_a/obj_a.yy")["%Name"]);
         Assert.DoesNotContain("resource added: scr_b", output);
+        // after a restart the ghost loads under its new name
+        Assert.Contains("log: selected resources: obj_a1\n", data.Run("command set_selected_resources obj_a1").Replace("\r", ""));
     }
 
     [Fact]

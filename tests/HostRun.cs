@@ -8,6 +8,9 @@ namespace PrefabPlugin.Tests;
 /// </summary>
 sealed class TestData : IDisposable
 {
+    /// <summary>The package-id prefix that the plug-in's own code gives the maker's collections (room effects, SDF shaders).</summary>
+    public static readonly string MakerIdPrefix = "io." + SolbeTec.Plugins.PrefabPlugin.PrefabLibraryModule.GAMEMAKER_AUTHOR.ToLowerInvariant() + ".";
+
     public readonly string Dir = Directory.CreateTempSubdirectory("prefabtest").FullName;
 
     public TestData(string _features = "\"prefab-library\",\"prefab-builder\"")
@@ -43,7 +46,7 @@ sealed class TestData : IDisposable
         {
             var parts = export.Split(':');
             string yy = parts[1].Substring(2).ToLower() + "s/" + parts[0] + "/" + parts[0] + ".yy";
-            Write(folder + yy, "{\"resourceType\":\"" + parts[1] + "\",\"name\":\"" + parts[0] + "\",\"tags\":[],\"eventList\":[]}");
+            Write(folder + yy, "{\"resourceType\":\"" + parts[1] + "\",\"%Name\":\"" + parts[0] + "\",\"tags\":[],\"eventList\":[]}");
             resources.Add("{\"id\":{\"name\":\"" + parts[0] + "\",\"path\":\"" + yy + "\"}}");
             exports.Add("{\"AssetName\":\"" + parts[0] + "\",\"ResourceType\":\"" + parts[1] + "\",\"DisplayName\":\"" + parts[0] + "\",\"FolderPath\":\"" + parts[2] + "\",\"ImageFileName\":\"" + parts[0] + ".png\"}");
         }

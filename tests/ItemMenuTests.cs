@@ -12,7 +12,7 @@ public class ItemMenuTests
     static void GameLinking(TestData _data, string _link, string _object, string _extra = "")
     {
         _data.Game("{\"id\":{\"name\":\"obj_p\",\"path\":\"objects/obj_p/obj_p.yy\"}}", _extra);
-        _data.Write("Game/objects/obj_p/obj_p.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_p\",\"eventList\":[],\"parentObjectId\":{\"name\":\"" + _object + "\",\"path\":\"objects/" + _object + "/" + _object + ".yy\",\"link\":\"" + _link + "\"}}");
+        _data.Write("Game/objects/obj_p/obj_p.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_p\",\"eventList\":[],\"parentObjectId\":{\"name\":\"" + _object + "\",\"path\":\"objects/" + _object + "/" + _object + ".yy\",\"link\":\"" + _link + "\"}}");
     }
 
     /// <summary>An installed package in the store holding the collection's archive.</summary>
@@ -34,7 +34,7 @@ public class ItemMenuTests
         data.Collection("com.t.b", "1.0.0", "Beta", "Me", "obj_b:GMObject:");
 
         string output = data.Run(Open, "node rclick Alpha,Beta", "menu GMLVisualToolbox_Menu_Favorite", "show", Close,
-            Open, "show", "click view_button", "show", "node rclick Alpha,Beta", "show", "menu GMLVisualToolbox_Menu_RemoveFav", Close);
+            Open, "show", "click view_button", "show", "node rclick Alpha,Beta", "show", "menu GMLVisualToolbox_Menu_RemoveFav");
 
         string[] shows = output.Split("> show");
         // the tree rows; read back when the window opens again: tree rows and grid items, then list rows
@@ -42,6 +42,7 @@ public class ItemMenuTests
         Assert.Equal(4, Regex.Matches(shows[2].Split("> click")[0], Fav).Count);
         Assert.Equal(4, Regex.Matches(shows[3].Split("> node")[0], Fav).Count);
         Assert.Contains("entry \"GMLVisualToolbox_Menu_RemoveFav\"", Menu(output));
+        // quit closes the project's layout, which saves the removal
         Assert.DoesNotContain("/", File.ReadAllText(data.Path("user/prefab_user_settings.json")));
     }
 
@@ -216,7 +217,7 @@ public class ItemMenuTests
     {
         using var data = new TestData();
         data.Game("{\"id\":{\"name\":\"obj_p\",\"path\":\"objects/obj_p/obj_p.yy\"}}");
-        data.Write("Game/objects/obj_p/obj_p.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_p\",\"eventList\":[]}");
+        data.Write("Game/objects/obj_p/obj_p.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_p\",\"eventList\":[]}");
         data.Write("Game/prefab.json", "{\"PackageId\":\"com.t.me\",\"Version\":\"1.0.0\",\"DisplayName\":\"Mine\",\"Author\":\"Me\",\"Exports\":[{\"AssetName\":\"obj_p\",\"ResourceType\":\"GMObject\",\"DisplayName\":\"Player\",\"FolderPath\":\"\",\"ImageFileName\":\"p.png\"}]}");
 
         string output = data.Run(Open, "item dblclick Mine", "item rclick Player", "menu PrefabMetadataEditor_SetPrefabInformation", "type display_name Other", "click button_cancel", "show",
@@ -236,7 +237,7 @@ public class ItemMenuTests
     {
         using var data = new TestData();
         data.Collection("com.t.a", "1.0.0", "Alpha", "Me", "obj_ev:GMObject:", "obj_none:GMObject:", "nt_a:GMNotes:", "sh_a:GMShader:", "scr_a:GMScript:", "spr_a:GMSprite:");
-        data.Write("prefabs/com.t.a-1.0.0/objects/obj_ev/obj_ev.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_ev\",\"eventList\":[{\"resourceType\":\"GMEvent\",\"eventType\":0}]}");
+        data.Write("prefabs/com.t.a-1.0.0/objects/obj_ev/obj_ev.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_ev\",\"eventList\":[{\"resourceType\":\"GMEvent\",\"eventType\":0}]}");
         string[] script = { Open, "item dblclick Alpha", "item rclick obj_none", "show", "item rclick spr_a", "show", "item rclick obj_ev", "menu Inspector_PreviewCode",
             "item rclick nt_a", "menu Button_Preview", "item rclick sh_a", "menu Button_Preview", "item rclick scr_a", "menu Button_Preview", "show" };
 
@@ -281,7 +282,7 @@ public class ItemMenuTests
         data.Collection("com.t.a", "1.0.0", "Alpha", "Me", "obj_a:GMObject:Round", "scr_a:GMScript:");
         string collection = data.Run(Open, "item rclick Alpha", "show", "item dblclick Alpha", "item rclick scr_a", "show");
         data.Game("{\"id\":{\"name\":\"obj_p\",\"path\":\"objects/obj_p/obj_p.yy\"}}");
-        data.Write("Game/objects/obj_p/obj_p.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_p\",\"eventList\":[]}");
+        data.Write("Game/objects/obj_p/obj_p.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_p\",\"eventList\":[]}");
         data.Write("Game/prefab.json", "{\"PackageId\":\"com.t.me\",\"Version\":\"1.0.0\",\"DisplayName\":\"Mine\",\"Author\":\"Me\",\"Exports\":[{\"AssetName\":\"obj_p\",\"ResourceType\":\"GMObject\",\"DisplayName\":\"Player\",\"FolderPath\":\"\",\"ImageFileName\":\"p.png\"}]}");
         string own = data.Run(Open, "item rclick Mine", "show", "item dblclick Mine", "item rclick Player", "show");
 

@@ -19,10 +19,10 @@ public class LibraryWindowTests
         data.Collection("com.test.shapes", "1.0.0", "Shapes", "Alice", "obj_circle:GMObject:Zone", "scr_area:GMScript:");
         data.Collection("com.test.fx", "1.0.0", "Effects", "Bob", "obj_spark:GMObject:");
         data.Collection("com.test.misc", "1.0.0", "Misc", "Carol", "obj_misc:GMObject:");
-        data.Write("prefabs/com.test.shapes-1.0.0/objects/obj_circle/obj_circle.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_circle\",\"tags\":[\"round\"],\"eventList\":[]}");
-        data.Write("Game/objects/obj_player/obj_player.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_player\",\"tags\":[],\"eventList\":[],"
+        data.Write("prefabs/com.test.shapes-1.0.0/objects/obj_circle/obj_circle.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_circle\",\"tags\":[\"round\"],\"eventList\":[]}");
+        data.Write("Game/objects/obj_player/obj_player.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_player\",\"tags\":[],\"eventList\":[],"
             + "\"parentObjectId\":{\"name\":\"obj_circle\",\"path\":\"objects/obj_circle/obj_circle.yy\",\"link\":\"com.test.shapes-1.0.0\"}}");
-        data.Write("Game/scripts/scr_mine/scr_mine.yy", "{\"resourceType\":\"GMScript\",\"name\":\"scr_mine\",\"tags\":[]}");
+        data.Write("Game/scripts/scr_mine/scr_mine.yy", "{\"resourceType\":\"GMScript\",\"%Name\":\"scr_mine\",\"tags\":[]}");
         data.Write("Game/scripts/scr_mine/yy.ghost.origin", "{\"link\":\"com.test.shapes-1.0.0\",\"path\":\"scripts/scr_area\"}");
         data.Game("{\"id\":{\"name\":\"obj_player\",\"path\":\"objects/obj_player/obj_player.yy\"}},{\"id\":{\"name\":\"scr_mine\",\"path\":\"scripts/scr_mine/scr_mine.yy\"}}",
             ",\"ForcedPrefabReferences\":[{\"link\":\"com.test.fx-1.0.0\"}]");
@@ -125,7 +125,7 @@ public class LibraryWindowTests
     public void EffectsSplitRecentAndFavouritesFilters()
     {
         using var data = Library();
-        data.Collection("io.gamemaker.gm_effect_glow", "1.0.0", "Glow", "GameMaker", "obj_glow:GMObject:");
+        data.Collection(TestData.MakerIdPrefix + "gm_effect_glow", "1.0.0", "Glow", PrefabLibraryModule.GAMEMAKER_AUTHOR, "obj_glow:GMObject:");
         var s = Shows(data.Run(Open, "show", "node click Shapes", "item rclick scr_area", "menu GMLVisualToolbox_Menu_Favorite",
             "item dblclick Zone", "drag obj_circle", "click button_sort",
             "click GMLVisualModule_Toolbox_Favorites", "show", "click GMLVisualModule_Toolbox_Favorites",
@@ -146,7 +146,7 @@ public class LibraryWindowTests
         using var data = Library();
         var s = FilterRun(data, "Bob", "PrefabLibrary_AllAuthors", "ResourceType_GMScript", "AssetBrowser_AllTypes", "round");
 
-        Assert.Contains("CheckBox \"GameMaker\" [ ]", s[0]);
+        Assert.Contains("CheckBox \"" + PrefabLibraryModule.GAMEMAKER_AUTHOR + "\" [ ]", s[0]);
         Assert.Contains("CheckBox \"PrefabLibrary_AllAuthors\" [ ]", s[0]);
         Assert.Equal("Effects", Items(s[0]));
         Assert.Contains("CheckBox \"Bob\" [ ]", s[1]);
@@ -222,7 +222,7 @@ public class LibraryWindowTests
     public void APrefabProjectListsItsOwnExports()
     {
         using var data = new TestData();
-        data.Write("Game/objects/obj_a/obj_a.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_a\",\"tags\":[],\"eventList\":[]}");
+        data.Write("Game/objects/obj_a/obj_a.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_a\",\"tags\":[],\"eventList\":[]}");
         data.Game("{\"id\":{\"name\":\"obj_a\",\"path\":\"objects/obj_a/obj_a.yy\"}}");
         data.Write("Game/prefab.json", "{\"PackageId\":\"com.me.mine\",\"Version\":\"1.0.0\",\"DisplayName\":\"Mine\",\"Author\":\"Me\",\"Exports\":["
             + "{\"AssetName\":\"obj_a\",\"ResourceType\":\"GMObject\",\"DisplayName\":\"Thing\",\"FolderPath\":\"\",\"ImageFileName\":\"obj_a.png\"}]}");

@@ -16,7 +16,7 @@ public class PrefabManagerTests
         _data.Write(_dir + "/package.json", "{\"name\":\"" + _name + "\",\"displayName\":\"" + _displayName + "\",\"dependencies\":[" + _dependencies + "]}");
     }
 
-    static string Room(string _effectType) => "{\"resourceType\":\"GMRoom\",\"name\":\"rm_a\",\"layers\":[{\"name\":\"fx\",\"resourceType\":\"GMRLayer\",\"effectType\":\"" + _effectType + "\"}]}";
+    static string Room(string _effectType) => "{\"resourceType\":\"GMRoom\",\"%Name\":\"rm_a\",\"layers\":[{\"name\":\"fx\",\"resourceType\":\"GMRLayer\",\"effectType\":\"" + _effectType + "\"}]}";
 
     const string RoomRes = "{\"id\":{\"name\":\"rm_a\",\"path\":\"rooms/rm_a/rm_a.yy\"}}";
 
@@ -72,12 +72,12 @@ public class PrefabManagerTests
     public void RoomEffectsRegisterAtStartAndOnLoadAndDropAfterUninstall()
     {
         using var data = new TestData();
-        data.Collection("io.gamemaker.gm_effect_glow", "1.0.0", "Glow", "Tester", "obj_glow:GMObject:");
+        data.Collection(TestData.MakerIdPrefix + "gm_effect_glow", "1.0.0", "Glow", "Tester", "obj_glow:GMObject:");
         Package(data, "store/com.fx", "com.fx", "Glow");
-        Yymps(data, "store/com.fx", "io.gamemaker.gm_effect_glow", "Glow", "obj_glow");
-        data.Collection("io.gamemaker.gm_effect_glow", "1.0.0", "Glow", "Tester", "obj_glow:GMObject:");
+        Yymps(data, "store/com.fx", TestData.MakerIdPrefix + "gm_effect_glow", "Glow", "obj_glow");
+        data.Collection(TestData.MakerIdPrefix + "gm_effect_glow", "1.0.0", "Glow", "Tester", "obj_glow:GMObject:");
         Package(data, "src/tint", "com.tint", "Tint");
-        Yymps(data, "src/tint", "io.gamemaker.gm_filter_tint", "Tint", "obj_tint");
+        Yymps(data, "src/tint", TestData.MakerIdPrefix + "gm_filter_tint", "Tint", "obj_tint");
 
         string output = data.Run("show", "event open_prefab_library", "package update src/tint", "show", "package uninstall com.fx", "show");
 
@@ -94,18 +94,27 @@ public class PrefabManagerTests
         using var data = new TestData();
         Package(data, "store/com.dep", "com.dep", "Dep");
         Yymps(data, "store/com.dep", "com.t.shared", "Shared From Dep", "obj_s");
+        Yymps(data, "store/com.dep", "com.t.dep", "Dep", "obj_d");
         Package(data, "src/main", "com.main", "Main", "\"com.dep\"");
         Yymps(data, "src/main", "com.t.shared", "Shared From Main", "obj_s");
         Yymps(data, "src/main/sub", "com.t.main", "Main", "obj_main");
+        // the installed build of the same version, already shown by the library
+        data.Collection("com.t.main", "1.0.0", "Main", "Tester", "obj_old:GMObject:");
         data.Write("prefabs/com.t.main-1.0.0/stale.txt", "old version");
 
-        string output = data.Run("event open_prefab_library", "show", "package update src/main", "show");
+        string output = data.Run("event open_prefab_library", "node click Main", "show", "package update src/main", "show",
+            "command refresh_prefabs", "node click Main", "show");
 
-        string after = output.Split("> package update").Last();
-        Assert.Contains("node 0 \"Main\"", after);
-        Assert.Contains("node 0 \"Shared From Main\"", after);
+        string[] shows = output.Split("> show");
+        Assert.Contains("item \"obj_old\"", shows[1]);
+        Assert.Contains("node 0 \"Dep\"", shows[2]);
+        Assert.Contains("node 0 \"Shared From Main\"", shows[2]);
         Assert.DoesNotContain("Shared From Dep", output);
+        Assert.True(File.Exists(data.Path("prefabs/com.t.dep-1.0.0/objects/obj_d/obj_d.yy")));
         Assert.False(File.Exists(data.Path("prefabs/com.t.main-1.0.0/stale.txt")));
+        // the new build's content, read anew
+        Assert.Contains("item \"obj_main\"", shows[3]);
+        Assert.DoesNotContain("item \"obj_old\"", shows[3]);
     }
 
     [Fact]
@@ -115,11 +124,11 @@ public class PrefabManagerTests
         data.Game(RoomRes, ",\"ForcedPrefabReferences\":[{\"link\":\"com.t.used-1.0.0\"}]");
         data.Write("Game/rooms/rm_a/rm_a.yy", Room("_effect_glow"));
         Package(data, "store/com.fx", "com.fx", "Glow");
-        Yymps(data, "store/com.fx", "io.gamemaker.gm_effect_glow", "Glow", "obj_glow");
+        Yymps(data, "store/com.fx", TestData.MakerIdPrefix + "gm_effect_glow", "Glow", "obj_glow");
         Package(data, "store/com.used", "com.used", "Used");
         Yymps(data, "store/com.used", "com.t.used", "Used", "obj_used");
         data.Collection("com.t.used", "1.0.0", "Used", "Tester", "obj_used:GMObject:");
-        data.Collection("io.gamemaker.gm_effect_glow", "1.0.0", "Glow", "Tester", "obj_glow:GMObject:");
+        data.Collection(TestData.MakerIdPrefix + "gm_effect_glow", "1.0.0", "Glow", "Tester", "obj_glow:GMObject:");
 
         // a second manager deactivates itself, so each refusal warns once
         string output = data.Run("event ide_loaded", "package uninstall com.fx", "package uninstall com.used", "show");
@@ -128,7 +137,7 @@ public class PrefabManagerTests
         Assert.Contains("package uninstall refused: com.used", output);
         Assert.Single(Regex.Matches(output, "PrefabLibrary_PrefabInUse Glow"));
         Assert.Single(Regex.Matches(output, "PrefabLibrary_PrefabInUse Used"));
-        Assert.True(Directory.Exists(data.Path("prefabs/io.gamemaker.gm_effect_glow-1.0.0")));
+        Assert.True(Directory.Exists(data.Path("prefabs/" + TestData.MakerIdPrefix + "gm_effect_glow-1.0.0")));
         Assert.True(Directory.Exists(data.Path("prefabs/com.t.used-1.0.0")));
         Assert.True(Directory.Exists(data.Path("store/com.used")));
     }
@@ -149,7 +158,7 @@ public class PrefabManagerTests
         data.Collection("com.t.free", "1.0.0", "Free", "Tester", "obj_free:GMObject:");
         data.Write("user/prefab_user_settings.json", "{\"Favourites\":[\"Main/obj_main/\",\"Mainly/obj_m/\"]}");
 
-        string output = data.Run("event open_prefab_library", "show", "package uninstall com.main", "show", "close Prefab Library - Available Prefabs");
+        string output = data.Run("event open_prefab_library", "show", "package uninstall com.main", "show");
 
         string after = output.Split("> package uninstall").Last();
         Assert.Contains("prefab uninstalled: com.t.main-1.0.0", after);
@@ -192,15 +201,15 @@ public class PrefabManagerTests
         data.Game(RoomRes + ",{\"id\":{\"name\":\"fnt_a\",\"path\":\"fonts/fnt_a/fnt_a.yy\"}},{\"id\":{\"name\":\"fnt_b\",\"path\":\"fonts/fnt_b/fnt_b.yy\"}}"
             + ",{\"id\":{\"name\":\"obj_g\",\"path\":\"objects/obj_g/obj_g.yy\"}},{\"id\":{\"name\":\"obj_u\",\"path\":\"objects/obj_u/obj_u.yy\"}}");
         data.Write("Game/rooms/rm_a/rm_a.yy", Room("_effect_glow").Replace("}]}", "},{\"name\":\"plain\",\"effectType\":\"none\"}]}"));
-        data.Write("Game/fonts/fnt_a/fnt_a.yy", "{\"resourceType\":\"GMFont\",\"name\":\"fnt_a\",\"usesSDF\":true}");
-        data.Write("Game/fonts/fnt_b/fnt_b.yy", "{\"resourceType\":\"GMFont\",\"name\":\"fnt_b\",\"usesSDF\":true}");
-        data.Write("Game/objects/obj_g/obj_g.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_g\",\"eventList\":[]}");
+        data.Write("Game/fonts/fnt_a/fnt_a.yy", "{\"resourceType\":\"GMFont\",\"%Name\":\"fnt_a\",\"usesSDF\":true}");
+        data.Write("Game/fonts/fnt_b/fnt_b.yy", "{\"resourceType\":\"GMFont\",\"%Name\":\"fnt_b\",\"usesSDF\":true}");
+        data.Write("Game/objects/obj_g/obj_g.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_g\",\"eventList\":[]}");
         data.Write("Game/objects/obj_g/yy.ghost.origin", "{\"link\":\"com.t.ghosted-1.0.0\",\"path\":\"objects/obj_g\"}");
-        data.Write("Game/objects/obj_u/obj_u.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_u\",\"eventList\":[],\"parentObjectId\":{\"name\":\"obj_l\",\"path\":\"objects/obj_l/obj_l.yy\",\"link\":\"com.t.linked-1.0.0\"}}");
+        data.Write("Game/objects/obj_u/obj_u.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_u\",\"eventList\":[],\"parentObjectId\":{\"name\":\"obj_l\",\"path\":\"objects/obj_l/obj_l.yy\",\"link\":\"com.t.linked-1.0.0\"}}");
 
         string output = data.Run("command GetIDEPrefabsUsed true", "command GetIDEPrefabsUsed false");
 
-        Assert.Contains("result: [io.gamemaker.gm_effect_glow-1.0.0, io.gamemaker.sdfshaders-1.0.0]\n", output);
-        Assert.Contains("result: [io.gamemaker.gm_effect_glow-1.0.0, io.gamemaker.sdfshaders-1.0.0, com.t.ghosted-1.0.0, com.t.linked-1.0.0]", output);
+        Assert.Contains("result: [" + TestData.MakerIdPrefix + "gm_effect_glow-1.0.0, " + TestData.MakerIdPrefix + "sdfshaders-1.0.0]\n", output);
+        Assert.Contains("result: [" + TestData.MakerIdPrefix + "gm_effect_glow-1.0.0, " + TestData.MakerIdPrefix + "sdfshaders-1.0.0, com.t.ghosted-1.0.0, com.t.linked-1.0.0]", output);
     }
 }

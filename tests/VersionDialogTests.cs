@@ -23,7 +23,7 @@ public class VersionDialogTests
     static void Player(TestData _data, string _refs, string _extra = "")
     {
         _data.Game("{\"id\":{\"name\":\"obj_player\",\"path\":\"objects/obj_player/obj_player.yy\"}}", _extra);
-        _data.Write("Game/objects/obj_player/obj_player.yy", "{\"resourceType\":\"GMObject\",\"name\":\"obj_player\",\"tags\":[],\"eventList\":[]," + _refs + "}");
+        _data.Write("Game/objects/obj_player/obj_player.yy", "{\"resourceType\":\"GMObject\",\"%Name\":\"obj_player\",\"tags\":[],\"eventList\":[]," + _refs + "}");
     }
 
     static string Read(TestData _data, string _file) => File.ReadAllText(_data.Path(_file));
@@ -262,6 +262,9 @@ public class VersionDialogTests
         Assert.Contains("CheckBox \"Try re-installing com.gone-1.0.0\" [ ]", output);
         Assert.Contains("CheckBox #load_ignoring_nulls_checkbox \"MissingLinksDialog_LoadIgnoringLinks\" [x]", output);
         Assert.Contains("log: missing links: load", output);
+        // the cleared link is saved at quit
+        Assert.Contains("\"a\": null", Read(data, "Game/objects/obj_player/obj_player.yy"));
+        Player(data, Ref("a", "obj_circle", "com.gone-1.0.0"));
 
         // a failed reinstall is listed, then the project closes
         output = data.Run("click Try re-installing com.gone-1.0.0", "click apply_button", "show", "click button_ok", "show");

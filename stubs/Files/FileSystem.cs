@@ -109,6 +109,7 @@ namespace SolbeTec.FileAPI
         public static FileRequest DeleteDirectory(string _path, FileCallback _ok) => Do(_path, p =>
         {
             Directory.Delete(p, true);
+            SolbeTec.Resources.YYPSerialiser.Service.Forget(p);
             return p;
         }, _ok, null);
 

@@ -69,11 +69,16 @@ namespace IdeHost
                     }
                 });
             }
-            Plugins.Unload();
+            // quitting closes the open project as the IDE's exit does: its layout closes, a changed project is saved
+            if (ProjectInfo.Current != null)
+            {
+                Try(() => Plugins.FireEvent("close_project_layout", Array.Empty<object>()));
+            }
             if (ProjectInfo.Current?.isDirty == true)
             {
                 ProjectInfo.Current.Save();
             }
+            Plugins.Unload();
             Screen.PrintLog(_output);
             return 0;
         }

@@ -75,7 +75,7 @@ namespace SolbeTec.Resources
             string kind = (string)_j["resourceType"] ?? "";
             var t = typeof(ResourceBase).Assembly.GetType("SolbeTec.Resources." + kind);
             var r = t != null && t.IsSubclassOf(typeof(ResourceBase)) ? (ResourceBase)Activator.CreateInstance(t) : new ResourceBase();
-            r.name = (string)_j["name"];
+            r.name = (string)_j["%Name"] ?? (string)_j["name"];
             r.path = _path;
             r.resourceType = kind;
             r.project = _p;
@@ -172,7 +172,7 @@ namespace SolbeTec.Resources
             string dir = pathToProjectFolder;
             foreach (var r in Resources.Where(r => r.dirty))
             {
-                r.Json["name"] = r.name;
+                r.Json["%Name"] = r.Json["name"] = r.name;
                 r.Json["parent"] = r.parent is GMFolder f ? new JObject { ["name"] = f.name, ["path"] = f.path } : new JObject { ["name"] = name, ["path"] = FileIO.GetFileName(pathToYYP) };
                 Directory.CreateDirectory(FileIO.FolderName(r.FullPath()));
                 File.WriteAllText(r.FullPath(), r.Json.ToString(Formatting.Indented));

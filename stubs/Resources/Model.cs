@@ -225,13 +225,13 @@ namespace SolbeTec.Resources
     {
         public static readonly Dictionary<string, string> Effects = new();
 
-        // Effect collections are io.gamemaker.gm<effectType>-<version>, effectType _effect_<name> / _filter_<name>.
+        // Effect collections are <maker's id>.gm<effectType>-<version>, effectType _effect_<name> / _filter_<name>.
         public static void LoadFilterEffects(string _folder)
         {
-            var n = FileIO.GetFileName(_folder ?? "");
-            if (n.StartsWith("io.gamemaker.gm_effect") || n.StartsWith("io.gamemaker.gm_filter"))
+            var id = FileIO.GetFileName(_folder ?? "").Split('-')[0];
+            string type = id.Substring(id.LastIndexOf(".gm") + 3);
+            if (id.Contains(".gm") && (type.StartsWith("_effect") || type.StartsWith("_filter")))
             {
-                string type = n.Substring(15).Split('-')[0];
                 lock (Effects)
                 {
                     if (Effects.GetValueOrDefault(type) != _folder) IdeHost.Host.Log("room effect loaded: " + type);

@@ -60,19 +60,22 @@ namespace SolbeTec.Resources
 
     public static class RemoteResourceTracker
     {
+        // The listeners, and those that have not yet heard of a change made since they registered.
         static readonly List<Action> sCallbacks = new();
-        static bool sChanged;
+        static readonly List<Action> sUnheard = new();
 
-        public static void Changed() => sChanged = true;
+        public static void Changed() { lock (sCallbacks) sUnheard.AddRange(sCallbacks.Except(sUnheard)); }
         public static void RegisterCallback(Action _a) { lock (sCallbacks) sCallbacks.Add(_a); }
-        public static void UnregisterCallback(Action _a) { lock (sCallbacks) sCallbacks.Remove(_a); }
+        public static void UnregisterCallback(Action _a) { lock (sCallbacks) { sCallbacks.Remove(_a); sUnheard.Remove(_a); } }
 
         public static void NotifyInterest()
         {
-            if (!sChanged) return;
-            sChanged = false;
             List<Action> l;
-            lock (sCallbacks) l = sCallbacks.ToList();
+            lock (sCallbacks)
+            {
+                l = sUnheard.ToList();
+                sUnheard.Clear();
+            }
             l.ForEach(a => a());
         }
 

@@ -45,6 +45,7 @@ namespace IdeHost
                 {
                     o.Replace(Newtonsoft.Json.Linq.JValue.CreateNull());
                     r.dirty = true;
+                    r.project.SetDirty();
                 }
             }
         }

@@ -53,6 +53,19 @@ namespace SolbeTec.Resources.YYPSerialiser
             lock (Loaded) return Loaded.FirstOrDefault(p => p.PackageIdAndVersionLink == _link);
         }
 
+        // Drops the collections loaded from a deleted folder, from the cache and the game, so the next load reads them anew.
+        public static void Forget(string _folder)
+        {
+            string dir = FileIO.ResourceReferencePath(Path.GetFullPath(_folder)) + "/";
+            bool Under(GMProject _p) => (FileIO.ResourceReferencePath(Path.GetFullPath(_p.pathToProjectFolder)) + "/").StartsWith(dir);
+            lock (Loaded) Loaded.RemoveAll(Under);
+            var game = ProjectInfo.UserProject;
+            if (game != null)
+            {
+                lock (game.Prefabs) game.Prefabs.RemoveAll(Under);
+            }
+        }
+
         public static List<GMProject> AllProjects()
         {
             lock (Loaded) return Loaded.Prepend(ProjectInfo.UserProject).Where(p => p != null).Distinct().ToList();
