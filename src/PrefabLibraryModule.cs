@@ -539,7 +539,6 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 		mPrefabTree.OnNodeMouseDown.DoEveryTime(TreeItemMouseDown);
 		mPrefabTree.GetContextMenu = GetItemContextMenu;
 		mPrefabTree.OnRender.DoEveryTime((_deltatime, _contentArea) => UpdateAssetCountLabels());
-		mPrefabListView.OnRender.DoEveryTime((_deltatime, _contentArea) => UpdateAssetCountLabels());
 
 		UserPrefs.ProjectLayout.RegisterForSave(m_window, this, SaveProjectLayout, "open_prefab_library");
 		
@@ -1378,6 +1377,7 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 		
 		mPrefabListView.OnSelectionChanged += ListSelectionChange;
 		mPrefabListView.GetContextMenu = GetItemContextMenu;
+		mPrefabListView.OnRender.DoEveryTime((_deltatime, _contentArea) => UpdateAssetCountLabels());
 	}
 
 	/// <summary>
@@ -1808,10 +1808,9 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 				if (item?.Asset is IAmPrefabbable { isPrefabSelectable: true } && !item.IsDependency)
 				{	// don't list fonts & sounds right now?
 					string path = item.FolderPath;
-					// The folder comes from the resource type minus its first two characters,
-					// lower-cased and pluralised. For example "GMSprite" gives "sprites", so the
-					// result is "sprites/<asset name>".
-					string resourcePath = FileIO.PathCombine(item.ResourceType.Substring(2).ToLower() + "s", item.AssetName);
+					// The folder is the export's own resource folder, for example
+					// "sprites/<asset name>".
+					string resourcePath = item.Asset.GetDirectory();
 					string imagePath = MacroExpansion.Expand(FileIO.PathCombine(local_path, resourcePath, item.ImageFileName));
 					if (string.IsNullOrWhiteSpace(path))
 					{
@@ -1999,7 +1998,7 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 							if (item?.Asset is IAmPrefabbable { isPrefabSelectable: true } && !item.IsDependency)
 							{	// don't list fonts & sounds right now?
 								string folderPath = item.FolderPath;
-								string resourcePath = FileIO.PathCombine(item.ResourceType.Substring(2).ToLower() + "s", item.AssetName);
+								string resourcePath = item.Asset.GetDirectory();
 								// apply latest ghosts
 								List<ExtensionsForResourceBaseFileSystem.ResourceCustomisationChainNode> nodeChain = ExtensionsForResourceBaseFileSystem.GetResourceCustomisationFolderChainFromFolder(imagePath, resourcePath, prefab.PathToYYP);
 								// The last entry of the customisation chain decides where the

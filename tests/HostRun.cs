@@ -45,7 +45,7 @@ sealed class TestData : IDisposable
         foreach (var export in _exports)
         {
             var parts = export.Split(':');
-            string yy = parts[1].Substring(2).ToLower() + "s/" + parts[0] + "/" + parts[0] + ".yy";
+            string yy = parts[1].Substring(2).ToLower().TrimEnd('s') + "s/" + parts[0] + "/" + parts[0] + ".yy";
             Write(folder + yy, "{\"resourceType\":\"" + parts[1] + "\",\"%Name\":\"" + parts[0] + "\",\"tags\":[],\"eventList\":[]}");
             resources.Add("{\"id\":{\"name\":\"" + parts[0] + "\",\"path\":\"" + yy + "\"}}");
             exports.Add("{\"AssetName\":\"" + parts[0] + "\",\"ResourceType\":\"" + parts[1] + "\",\"DisplayName\":\"" + parts[0] + "\",\"FolderPath\":\"" + parts[2] + "\",\"ImageFileName\":\"" + parts[0] + ".png\"}");

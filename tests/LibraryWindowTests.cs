@@ -62,7 +62,9 @@ public class LibraryWindowTests
     {
         using var data = Library();
         var s = Shows(data.Run(Open, "show", "node click Effects", "item click obj_spark", "show",
-            "click button_menu", "menu PrefabLibrary_TreeView", "node dblclick Effects", "show"));
+            "click button_menu", "menu PrefabLibrary_TreeView", "node dblclick Effects", "show",
+            "click button_menu", "menu PrefabLibrary_SimpleView", "click tree_combo", "node click Shapes", "click view_button",
+            "click tree_combo", "node click Effects", "item click obj_spark", "show"));
 
         Assert.Contains("#asset_count_label \"AssetBrowser_ItemCountPlural 3\"", s[0]);
         Assert.Contains("#select_count_label \"AssetBrowser_SelectedCount\" (disabled)", s[0]);
@@ -71,6 +73,22 @@ public class LibraryWindowTests
         // Tree layout: three roots and the expanded leaf, one selected node
         Assert.Contains("#asset_count_label \"AssetBrowser_ItemCountPlural 4\"", s[2]);
         Assert.Contains("#select_count_label \"AssetBrowser_SelectedCount 1\"\n", s[2]);
+        // the view made by the grid/list toggle keeps the labels up to date
+        Assert.Contains("#asset_count_label \"AssetBrowser_ItemCountSingle 1\"", s[3]);
+        Assert.Contains("#select_count_label \"AssetBrowser_SelectedCount 1\"\n", s[3]);
+    }
+
+    [Fact]
+    public void ANotesThumbnailIsReadFromItsOwnFolderInTheGridAndTheInfoEditor()
+    {
+        using var data = new TestData();
+        data.Collection("com.test.docs", "1.0.0", "Docs", "Dan", "nt_readme:GMNotes:");
+        string image = data.Path("prefabs/com.test.docs-1.0.0/notes/nt_readme/nt_readme.png");
+        data.Write(image, "png");
+        var s = data.Run(Open, "node click Docs", "show", "item rclick nt_readme", "menu PrefabMetadataEditor_GetPrefabInformation", "show").Split("> show");
+
+        Assert.Contains("drawn: image " + image + " drawn", s[1]);
+        Assert.Contains("Image #thumbnail\n      drawn: image " + image + " drawn", s[2].Replace("\r", ""));
     }
 
     [Fact]
