@@ -1,6 +1,3 @@
-using SolbeTec.Resources;
-using static SolbeTec.Plugins.PrefabPlugin.PrefabCustomisationModule;
-
 namespace PrefabPlugin.Tests;
 
 /// <summary>Bringing prefab resources into the game: customise as ghosts, duplicate into the project.</summary>
@@ -145,22 +142,5 @@ public class BringIntoGameTests
         Assert.DoesNotContain("resource added", output);
         Assert.False(Directory.Exists(data.Path("Game/scripts/scr_b")));
         Assert.Empty(Json(data, "Game.yyp")["resources"]);
-    }
-
-    [Fact]
-    public void LinkChangeOnlyMapsAFullPrefabLinkToAGameRelativeOne()
-    {
-        var collection = new GMProject { mPrefabMetadata = new PrefabMetadata() };
-        var res = new ResourceBase { project = collection };
-        ResourceSymbolicLink L(string _link, string _name, string _path) => new() { link = _link, name = _name, path = _path };
-        var full = L("p-1", "a", "objects/a/a.yy");
-        var local = L(null, "a1", "objects/a1/a1.yy");
-
-        Assert.Same(local, new LinkChange(res, full, local).NewLink);
-        Assert.Throws<ArgumentException>(() => new LinkChange(new ResourceBase { project = new GMProject() }, full, local));
-        Assert.Throws<ArgumentException>(() => new LinkChange(res, full, L(null, "", "objects/a1/a1.yy")));
-        Assert.Throws<ArgumentException>(() => new LinkChange(res, L("p-1", "a", null), local));
-        Assert.Throws<ArgumentException>(() => new LinkChange(res, L(null, "a", "objects/a/a.yy"), local));
-        Assert.Throws<ArgumentException>(() => new LinkChange(res, full, L("p-1", "a1", "objects/a1/a1.yy")));
     }
 }

@@ -151,7 +151,12 @@ public class CreatePackageTests
     {
         using var data = new TestData("\"prefab-library\"");
 
-        Assert.DoesNotContain("Prefabs_CreatePackage", data.Run("command create_prefab_package", "show"));
+        string output = data.Run("command create_prefab_package", "show");
+
+        Assert.DoesNotContain("Prefabs_CreatePackage", output);
+        Assert.Contains("result: null", output);
+        Assert.DoesNotContain("error", output);
+        Assert.EndsWith("log: plug-in unloaded: PrefabPlugin\n", output);
     }
 
     [Fact]

@@ -69,7 +69,10 @@ sealed class TestData : IDisposable
     }
 
     /// <summary>Runs the example host on this folder with the console lines given; returns what it printed.</summary>
-    public string Run(params string[] _lines)
+    public string Run(params string[] _lines) => RunPaused(_lines, null);
+
+    /// <summary>Runs the host with the first lines; given _between, waits until they are done, calls it, then sends the rest.</summary>
+    public string RunPaused(string[] _first, Action _between, params string[] _rest)
     {
         var start = new ProcessStartInfo("dotnet")
         {
@@ -81,9 +84,21 @@ sealed class TestData : IDisposable
         start.ArgumentList.Add(Path("settings.json"));
         using var process = Process.Start(start);
         var error = process.StandardError.ReadToEndAsync();
-        process.StandardInput.Write(string.Join("\n", _lines) + "\nquit\n");
+        var output = new System.Text.StringBuilder();
+        if (_between != null)
+        {
+            process.StandardInput.WriteLine(string.Join("\n", _first) + "\nevent paused");
+            process.StandardInput.Flush();
+            for (string line; (line = process.StandardOutput.ReadLine()) != null && line != "event paused";)
+            {
+                output.AppendLine(line);
+            }
+            _between();
+            _first = _rest;
+        }
+        process.StandardInput.Write(string.Join("\n", _first) + "\nquit\n");
         process.StandardInput.Close();
-        string output = process.StandardOutput.ReadToEnd();
+        output.Append(process.StandardOutput.ReadToEnd());
         Assert.True(process.WaitForExit(120000), "host did not quit");
         return output + error.Result;
     }

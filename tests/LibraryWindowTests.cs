@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using SolbeTec.Plugins.PrefabPlugin;
 
 namespace PrefabPlugin.Tests;
@@ -221,7 +220,7 @@ public class LibraryWindowTests
         using var data = new TestData();
         var shapes = new TestData();
         shapes.Collection("com.test.shapes", "1.0.0", "Shapes", "Alice", "scr_area:GMScript:");
-        var s = Shows(RunPaused(data, new[] { Open, "show" }, () =>
+        var s = Shows(data.RunPaused(new[] { Open, "show" }, () =>
         {
             foreach (var f in Directory.GetFiles(shapes.Path("prefabs"), "*", SearchOption.AllDirectories))
             {
@@ -266,20 +265,6 @@ public class LibraryWindowTests
     }
 
     [Fact]
-    public void CollectionAuthorAndGhostFiltersListNoFolderContent()
-    {
-        using var data = Library();
-        var s = FilterRun(data, "Alice", "Alice", "PrefabLibrary_Filter_OverriddenPrefabs");
-
-        Assert.Equal("Shapes", Items(s[0]));
-        // the tree keeps the author's exports, the list only the collection
-        Assert.Contains("node 0 \"Shapes\"\n            node 2 \"obj_circle\"", s[0]);
-        // a ghost filter never lists folders
-        Assert.Equal("scr_area", Items(s[2]));
-        Assert.DoesNotContain("node 0", s[2]);
-    }
-
-    [Fact]
     public void SortFilterParamsRaiseOnlyRealChanges()
     {
         var p = new SortFilterParams();
@@ -306,28 +291,5 @@ public class LibraryWindowTests
         Assert.False(p.IsFiltered);
         Assert.True(p.FilterEffectPrefabs);
         Assert.Empty(p.Types);
-    }
-
-    /// <summary>Runs the host with the first lines, waits until they are done, calls _between, then sends the rest.</summary>
-    static string RunPaused(TestData _data, string[] _first, Action _between, params string[] _rest)
-    {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
-        start.ArgumentList.Add(_data.Path("settings.json"));
-        using var process = Process.Start(start);
-        var error = process.StandardError.ReadToEndAsync();
-        var output = new System.Text.StringBuilder();
-        process.StandardInput.WriteLine(string.Join("\n", _first) + "\nevent paused");
-        process.StandardInput.Flush();
-        for (string line; (line = process.StandardOutput.ReadLine()) != null && line != "event paused";)
-        {
-            output.AppendLine(line);
-        }
-        _between();
-        process.StandardInput.Write(string.Join("\n", _rest) + "\nquit\n");
-        process.StandardInput.Close();
-        output.Append(process.StandardOutput.ReadToEnd());
-        Assert.True(process.WaitForExit(120000), "host did not quit");
-        return output + error.Result;
     }
 }

@@ -44,9 +44,11 @@ public class PrefabManagerTests
         using var data = new TestData("\"prefab-builder\"");
         Yymps(data, "packages/gm-ide-prefabs/core", "com.t.a", "A", "obj_a");
 
-        data.Run("show");
+        string output = data.Run("show");
 
         Assert.False(Directory.Exists(data.Path("prefabs/com.t.a-1.0.0")));
+        Assert.DoesNotContain("error", output);
+        Assert.EndsWith("log: plug-in unloaded: PrefabPlugin\n", output);
     }
 
     [Fact]

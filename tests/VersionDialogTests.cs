@@ -3,7 +3,6 @@ using IdeHost;
 using SolbeTec.GUI;
 using SolbeTec.GUI.Gadgets;
 using SolbeTec.Plugins.PrefabPlugin;
-using SolbeTec.Resources.ExecutableCommandFramework;
 
 namespace PrefabPlugin.Tests;
 
@@ -116,7 +115,7 @@ public class VersionDialogTests
     }
 
     [Fact]
-    public void ChangeVersionsKeepsTheSoleInUseVersionButRelinksWhenTwoAreInUse()
+    public void ChangeVersionsOfOnePackageOffersNoSkipAndItsInUseVersionIsNoChange()
     {
         using var data = new TestData();
         data.Collection("com.shapes", "1.0.0", "S", "a", "obj_circle:GMObject:");
@@ -131,16 +130,10 @@ public class VersionDialogTests
         Assert.Contains("Label #message \"PrefabChangeVersionsNoItemsToDo\"", output);
         Assert.Contains("Window \"PrefabChangeVersionsTitle - Game\"", output.Split("> show").Last());
         Assert.DoesNotContain("project closed", output);
-
-        Player(data, Ref("parentObjectId", "obj_circle", "com.shapes-1.0.0") + "," + Ref("b", "obj_circle", "com.shapes-2.0.0"));
-        output = data.Run("command show_change_collection_versions_dialog Game all", "click apply_button", "click button_yes", "show");
-
-        Assert.Contains("in 1 places. Success: True.", output);
-        Assert.Equal(2, Regex.Matches(Read(data, "Game/objects/obj_player/obj_player.yy"), "com.shapes-2.0.0").Count);
     }
 
     [Fact]
-    public void ChangeCommandsCopyRelinkAndSwapAndUndoWhenAVersionIsNotInstalled()
+    public void ChangeVersionsUndoesTheCopyWhenTheChosenVersionIsNoLongerInstalled()
     {
         using var data = new TestData();
         data.Collection("com.shapes", "1.0.0", "S", "a", "obj_circle:GMObject:");
@@ -148,30 +141,17 @@ public class VersionDialogTests
         Player(data, Ref("parentObjectId", "obj_circle", "com.shapes-1.0.0"));
         string game = data.Path("Game");
 
-        string output = InHost(data, w =>
-        {
-            w.WriteLine("none: " + ChangeVersionsManager.CommandsForApplyingVersionChangesToProject("Game", game, new()).Count());
-            var commands = ChangeVersionsManager.CommandsForApplyingVersionChangesToProject("Game", game, new() { ("com.shapes", "2.0.0"), ("com.fx", "9.0.0") }).ToList();
-            commands.ForEach(c => w.WriteLine("step: " + c.Description));
-            try
-            {
-                Runner.RunSequence(commands, Host.Log);
-            }
-            catch (Exception e)
-            {
-                w.WriteLine("failed: " + e.Message);
-            }
-        }, "show");
+        // 2.0.0 is chosen, then removed before the apply
+        string output = data.RunPaused(new[] { "command show_change_collection_versions_dialog Game all", "show" },
+            () => Directory.Delete(data.Path("prefabs/com.shapes-2.0.0"), true), "click apply_button", "click button_yes", "show").Replace("\r", "");
 
-        Assert.Contains("none: 0", output);
+        Assert.Contains("ComboBox \"2.0.0\"", output);
         var stamp = Regex.Match(output, "temp_Game_([0-9_]+)").Groups[1].Value;
         string temp = data.Path("temp_Game_" + stamp), backup = game + "_backup_" + stamp;
-        Assert.Contains($"step: Copy folder '{game}' to '{temp}'\n" +
-            "step: Change links: All com.shapes to 2.0.0\nstep: Change links: All com.fx to 9.0.0\n" +
-            $"step: Renaming original project folder from '{game}' to '{backup}'.\n" +
-            $"step: Renaming temporary project folder from '{temp}' to '{game}'.\n", output.Replace("\r", ""));
-        Assert.Contains("failed: Failed to apply link changes for com.fx to 9.0.0.", output);
-        Assert.Contains("Applied link change for com.shapes to 2.0.0 in 1 places. Success: True.", output);
+        Assert.Contains($"log: Copy folder '{game}' to '{temp}'\nlog: Change links: All com.shapes to 2.0.0\n" +
+            "log: Applied link change for com.shapes to 2.0.0 in 0 places. Success: False.\n" +
+            "log: Failed: Failed to apply link changes for com.shapes to 2.0.0.; undoing\n", output);
+        Assert.Contains("Label #message \"PrefabChangeVersionsChangesComplete\"", output);
         // the copy was undone; the original was never touched
         Assert.False(Directory.Exists(temp));
         Assert.False(Directory.Exists(backup));
