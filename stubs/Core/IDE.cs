@@ -45,7 +45,7 @@ namespace SolbeTec
             _done(true, null);
         }
 
-        public static void CloseProject(Action _continuation, bool _ = false)
+        public static void CloseProject(Action _continuation, bool _skipSavePrompt = false)
         {
             IdeHost.Plugins.FireEvent("close_project_layout", Array.Empty<object>());
             Projects.Close();

@@ -24,8 +24,14 @@ namespace SolbeTec.Resources
         public static void CopyFolder(string _from, string _to)
         {
             Directory.CreateDirectory(_to);
-            foreach (var f in Directory.GetFiles(_from)) File.Copy(f, Path.Combine(_to, Path.GetFileName(f)), true);
-            foreach (var d in Directory.GetDirectories(_from)) CopyFolder(d, Path.Combine(_to, Path.GetFileName(d)));
+            foreach (var f in Directory.GetFiles(_from))
+            {
+                File.Copy(f, Path.Combine(_to, Path.GetFileName(f)), true);
+            }
+            foreach (var d in Directory.GetDirectories(_from))
+            {
+                CopyFolder(d, Path.Combine(_to, Path.GetFileName(d)));
+            }
         }
     }
 }

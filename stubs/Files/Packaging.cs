@@ -72,8 +72,14 @@ namespace SolbeTec.User.Packaging
                 var entries = a["PREFABASSETS"].Split(',', StringSplitOptions.RemoveEmptyEntries).Select(e => e.Split(';')).ToList();
                 var names = entries.SelectMany(e => e).ToHashSet();
                 var res = src.Resources.Where(r => names.Contains(r.name)).ToList();
-                for (int i = 0; i < res.Count; i++) res.AddRange(res[i].Targets().Where(t => t.project == src && !res.Contains(t)));
-                foreach (var r in res) FileIO.CopyFolder(FileIO.FolderName(r.FullPath()), FileIO.PathCombine(tmp, r.GetDirectory()));
+                for (int i = 0; i < res.Count; i++)
+                {
+                    res.AddRange(res[i].Targets().Where(t => t.project == src && !res.Contains(t)));
+                }
+                foreach (var r in res)
+                {
+                    FileIO.CopyFolder(FileIO.FolderName(r.FullPath()), FileIO.PathCombine(tmp, r.GetDirectory()));
+                }
                 var files = src.IncludedFiles.Where(f => names.Contains(f.name)).ToList();
                 foreach (var f in files)
                 {
@@ -82,7 +88,12 @@ namespace SolbeTec.User.Packaging
                 }
                 var folders = new List<GMFolder>();
                 foreach (var r in res)
-                    for (var f = r.parent as GMFolder; f != null && !folders.Contains(f); f = f.parent as GMFolder) folders.Add(f);
+                {
+                    for (var f = r.parent as GMFolder; f != null && !folders.Contains(f); f = f.parent as GMFolder)
+                    {
+                        folders.Add(f);
+                    }
+                }
                 // Exports: each named resource with the dependencies listed after it; dependencies alone are private.
                 var old = src.mPrefabMetadata?.Exports ?? new();
                 var meta = new PrefabMetadata { PackageId = a["PACKAGEID"], Version = a["PACKAGEVERSION"], DisplayName = a.GetValueOrDefault("PACKAGENAME"), Author = a.GetValueOrDefault("PUBLISHERNAME"), Description = a.GetValueOrDefault("PACKAGEDESCRIPTION") };

@@ -35,7 +35,7 @@ namespace SolbeTec.Core.Utils
         {
             argb = _argb;
         }
-        public Colour(Colour _c) : this(_c.argb)
+        public Colour(Colour _colour) : this(_colour.argb)
         {
         }
         public float alphaf
@@ -139,7 +139,7 @@ namespace SolbeTec.GUI.Styles
     public class GUIFrame
     {
         public GUIStyle Style;
-        public void RenderFrame(float _x, float _y, float _w, float _h, Colour _c, float _dpi)
+        public void RenderFrame(float _x, float _y, float _w, float _h, Colour _colour, float _dpi)
         {
             Scene.Record($"frame {Style.StyleName} {_x},{_y} {_w}x{_h}");
         }
@@ -217,16 +217,16 @@ namespace SolbeTec.Graphics
             Current?.Drawn.Add(_what);
         }
 
-        public static CachedTextureManager.DrawImageFromFileResult DrawImageFromFile(string _path, rect _r, eImageStretchAndAlignment _a, RendererTextureFlags _f = 0, RendererTextureMode _m = 0)
+        public static CachedTextureManager.DrawImageFromFileResult DrawImageFromFile(string _path, rect _r, eImageStretchAndAlignment _stretch, RendererTextureFlags _flags = 0, RendererTextureMode _mode = 0)
         {
             bool ok = File.Exists(_path);
             Record($"image {_path} {(ok ? "drawn" : "failed")}");
             return ok ? CachedTextureManager.DrawImageFromFileResult.Drawn : CachedTextureManager.DrawImageFromFileResult.Failed;
         }
 
-        public static void DrawQuad(float _x, float _y, float _w, float _h, Colour _c)
+        public static void DrawQuad(float _x, float _y, float _w, float _h, Colour _colour)
         {
-            Record($"quad {_x},{_y} {_w}x{_h} {_c}");
+            Record($"quad {_x},{_y} {_w}x{_h} {_colour}");
         }
     }
 }
@@ -245,7 +245,7 @@ namespace Graphics
         public IconTTF(string _fontIcon) : this(null, _fontIcon)
         {
         }
-        public void Draw(float _x, float _y, bool _centre, Colour _c, float _alpha = 1f)
+        public void Draw(float _x, float _y, bool _centre, Colour _colour, float _alpha = 1f)
         {
             Scene.Record($"icon {(Font == null ? "" : Font + "/")}{Name}");
         }

@@ -143,34 +143,34 @@ namespace SolbeTec.GUI.Gadgets
                 if (IsFiltered)
                 {
                     var state = StartFilterTreeFunction?.Invoke();
-                    void Walk(IEnumerable<T> _l, int _d, uint _flag)
+                    void Walk(IEnumerable<T> _nodes, int _depth, uint _flag)
                     {
-                        foreach (var n in Sorted(_l).ToList())
+                        foreach (var n in Sorted(_nodes).ToList())
                         {
                             uint f = _flag;
                             if (FilterFunction == null || FilterFunction(state, n, ref f))
                             {
-                                r.Add((n, _d));
+                                r.Add((n, _depth));
                             }
-                            Walk(Kids(n), _d + 1, f);
+                            Walk(Kids(n), _depth + 1, f);
                         }
                     }
                     Walk(mSource, 0, 0);
                 }
                 else
                 {
-                    void Visit(IEnumerable<T> _l, int _d)
+                    void Visit(IEnumerable<T> _nodes, int _depth)
                     {
-                        foreach (var n in Sorted(_l).ToList())
+                        foreach (var n in Sorted(_nodes).ToList())
                         {
                             if (!Visible(n))
                             {
                                 continue;
                             }
-                            r.Add((n, _d));
+                            r.Add((n, _depth));
                             if (ExpandedNodes.Contains(n))
                             {
-                                Visit(Kids(n), _d + 1);
+                                Visit(Kids(n), _depth + 1);
                             }
                         }
                     }
@@ -337,16 +337,16 @@ namespace SolbeTec.GUI.Gadgets
 
         public List<TreeViewNode> Nodes => RootNode.Nodes;
 
-        public static void VisitNodes(TreeViewNode _node, Action<TreeViewNode> _a)
+        public static void VisitNodes(TreeViewNode _node, Action<TreeViewNode> _visit)
         {
             if (_node == null)
             {
                 return;
             }
-            _a(_node);
+            _visit(_node);
             foreach (var c in _node.Nodes.ToList())
             {
-                VisitNodes(c, _a);
+                VisitNodes(c, _visit);
             }
         }
 

@@ -177,13 +177,13 @@ namespace SolbeTec.GUI
         bool DraggingActive { get; }
         List<IGadget> CreateLayout(string _name);
         void AddWindow(Window _w, bool _modal = false, bool _centre = false, int _index = -1);
-        void SetFocus(Window _w, bool _focus = true, bool _a = false, bool _b = false);
+        void SetFocus(Window _w, bool _focus = true, bool _raise = false, bool _flash = false);
         void SetOwner(Window _w);
         IDockContainer GetDock(eDockContainerType _type, int _index);
         IDockContainer FindContainingDock(Window _w, out int _group, out int _tab, out int _insertBefore);
         void UpdateProgressBar(string _name, float _fraction, bool _show = false);
         void CompleteProgressBar(string _name);
-        TabItem OpenLocalisedDesktopTab(string _label, bool _a);
+        TabItem OpenLocalisedDesktopTab(string _label, bool _closable);
     }
 
     public static class WindowManager
@@ -200,23 +200,23 @@ namespace SolbeTec.GUI
         public static int MainThread = -1;
         public static float Height => 600;
 
-        public static void DoLaterOnMainThread(Action _a) => MainQueue.Enqueue(_a);
+        public static void DoLaterOnMainThread(Action _work) => MainQueue.Enqueue(_work);
 
-        public static void DoNowIfOnMainThreadOrDefer(Action _a)
+        public static void DoNowIfOnMainThreadOrDefer(Action _work)
         {
             if (Environment.CurrentManagedThreadId == MainThread)
             {
-                _a();
+                _work();
             }
             else
             {
-                DoLaterOnMainThread(_a);
+                DoLaterOnMainThread(_work);
             }
         }
 
-        public static void InFutureWhenDo(Func<bool> _when, Action _a)
+        public static void InFutureWhenDo(Func<bool> _when, Action _work)
         {
-            lock (Future) Future.Add((_when, _a));
+            lock (Future) Future.Add((_when, _work));
         }
 
         public static void SetDragDataObject(object _o) => DragData = _o;

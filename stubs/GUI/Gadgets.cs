@@ -70,7 +70,7 @@ namespace SolbeTec.GUI.Gadgets
 
         public void ActivatePopup(bool _grabFocus) => WindowManager.Raise(this);
 
-        public void ActivateAt(point _pos, point _size, bool _a, bool _b, int _c, bool _d)
+        public void ActivateAt(point _pos, point _size, bool _grabFocus, bool _clampToView, int _anchorIndex, bool _animate)
         {
             Left = GUIMeasurement.NativePixels(_pos.x);
             Top = GUIMeasurement.NativePixels(_pos.y);
@@ -453,11 +453,11 @@ namespace SolbeTec.GUI.Gadgets
             return _e;
         }
 
-        public MenuEntry AddLocalisedEntry(string _key, Action _a) => Add(new MenuEntry { LocalisedLabel = _key, OnChosen = _a });
+        public MenuEntry AddLocalisedEntry(string _key, Action _chosen) => Add(new MenuEntry { LocalisedLabel = _key, OnChosen = _chosen });
 
-        public MenuEntry AddLocalisedCheckBoxEntry(string _key, bool _checked, Action<bool> _a) => Add(new MenuEntry { LocalisedLabel = _key, CheckBox = MenuCheckBox(_checked), OnChecked = _a });
+        public MenuEntry AddLocalisedCheckBoxEntry(string _key, bool _checked, Action<bool> _onChecked) => Add(new MenuEntry { LocalisedLabel = _key, CheckBox = MenuCheckBox(_checked), OnChecked = _onChecked });
 
-        public MenuEntry AddCheckBoxEntry(string _label, bool _checked, Action<bool> _a) => Add(new MenuEntry { Label = _label, CheckBox = MenuCheckBox(_checked), OnChecked = _a });
+        public MenuEntry AddCheckBoxEntry(string _label, bool _checked, Action<bool> _onChecked) => Add(new MenuEntry { Label = _label, CheckBox = MenuCheckBox(_checked), OnChecked = _onChecked });
 
         static CheckBox MenuCheckBox(bool _checked)
         {
@@ -541,7 +541,7 @@ namespace SolbeTec.GUI.Gadgets
 
     public static class MessageDialog
     {
-        public static Window ShowWarning(string _title, string _msg, string[] _args = null, bool _a = false) => ConfirmDialog.Open(new Window(), _title, _msg, _args, "button_ok", null);
+        public static Window ShowWarning(string _title, string _msg, string[] _args = null, bool _modal = false) => ConfirmDialog.Open(new Window(), _title, _msg, _args, "button_ok", null);
 
         public static Window ShowError(string _msg) => ShowWarning("Dialog_Error", _msg);
 
@@ -559,7 +559,7 @@ namespace SolbeTec.GUI.Gadgets
             ConfirmYes = Yes,
         }
 
-        public static Window ShowDialog(string _kind, Action<eResult> _done, string _msg, string _title, GUIBase _owner = null, bool _modal = true, int _default = -1, string[] _args = null, bool _a = false)
+        public static Window ShowDialog(string _kind, Action<eResult> _done, string _msg, string _title, GUIBase _owner = null, bool _modal = true, int _default = -1, string[] _args = null, bool _blocking = false)
         {
             string buttons = _kind == "YesNoDialog" ? "button_yes button_no" : _kind == "OKCancelDialog" ? "button_ok button_cancel" : "button_ok";
             return Open(new Window(), _title, _msg, _args, buttons, _done);

@@ -21,7 +21,7 @@ namespace IdeHost
 
         public void AddWindow(Window _w, bool _modal = false, bool _centre = false, int _index = -1) => WindowManager.AddWindow(_w);
 
-        public void SetFocus(Window _w, bool _focus = true, bool _a = false, bool _b = false)
+        public void SetFocus(Window _w, bool _focus = true, bool _raise = false, bool _flash = false)
         {
             WindowManager.AddWindow(_w);
             int t = Tabs.FindIndex(x => x.win == _w);
@@ -48,7 +48,7 @@ namespace IdeHost
 
         public void CompleteProgressBar(string _name) => Host.Log($"progress {_name} done");
 
-        public TabItem OpenLocalisedDesktopTab(string _label, bool _a)
+        public TabItem OpenLocalisedDesktopTab(string _label, bool _closable)
         {
             if (mDesktop == null || mDesktop.Destroyed)
             {
@@ -99,11 +99,11 @@ namespace IdeHost
         static Stopwatch sClock = Stopwatch.StartNew();
         static TimeSpan sPrev;
 
-        static void Safe(Action _a)
+        static void Safe(Action _work)
         {
             try
             {
-                _a();
+                _work();
             }
             catch (Exception e)
             {

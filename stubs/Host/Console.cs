@@ -83,11 +83,11 @@ namespace IdeHost
             return 0;
         }
 
-        static void Try(Action _a)
+        static void Try(Action _work)
         {
             try
             {
-                _a();
+                _work();
             }
             catch (Exception e)
             {
@@ -148,19 +148,19 @@ namespace IdeHost
             return _words.Select((a, i) => i < ps.Length ? To(ps[i].ParameterType, a) : a).ToArray();
         }
 
-        static object To(Type _t, string _a)
+        static object To(Type _t, string _text)
         {
             if (_t == typeof(string) || _t == typeof(object))
             {
-                return _a;
+                return _text;
             }
             if (_t == typeof(bool))
             {
-                return bool.Parse(_a);
+                return bool.Parse(_text);
             }
             if (_t.IsPrimitive)
             {
-                return System.Convert.ChangeType(_a, _t, System.Globalization.CultureInfo.InvariantCulture);
+                return System.Convert.ChangeType(_text, _t, System.Globalization.CultureInfo.InvariantCulture);
             }
             if (typeof(GMProject).IsAssignableFrom(_t))
             {
@@ -168,7 +168,7 @@ namespace IdeHost
             }
             if (typeof(ResourceBase).IsAssignableFrom(_t))
             {
-                return FindResource(_a) ?? throw new Exception("no resource " + _a);
+                return FindResource(_text) ?? throw new Exception("no resource " + _text);
             }
             if (_t == typeof(IWindowInterface))
             {
@@ -182,7 +182,7 @@ namespace IdeHost
             {
                 var e = _t.GetGenericArguments()[0];
                 var list = (System.Collections.IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(e));
-                foreach (var s in _a.Split(',', StringSplitOptions.RemoveEmptyEntries))
+                foreach (var s in _text.Split(',', StringSplitOptions.RemoveEmptyEntries))
                 {
                     list.Add(To(e, s.Trim()));
                 }
@@ -190,9 +190,9 @@ namespace IdeHost
             }
             if (_t == typeof(InstalledPackage))
             {
-                return PackageMan.Find(_a);
+                return PackageMan.Find(_text);
             }
-            throw new Exception("cannot convert '" + _a + "' to " + _t.Name);
+            throw new Exception("cannot convert '" + _text + "' to " + _t.Name);
         }
 
         static Delegate Callback(Type _t)

@@ -79,7 +79,10 @@ namespace SolbeTec.Resources.ExecutableCommandFramework
             catch (Exception e)
             {
                 _trace?.Invoke("Failed: " + e.Message + "; undoing");
-                while (done.Count > 0) done.Pop().Unwind();
+                while (done.Count > 0)
+                {
+                    done.Pop().Unwind();
+                }
                 throw;
             }
         }

@@ -128,7 +128,10 @@ namespace SolbeTec.Resources
         public string GetDistinctRenamedResourceName(string _name)
         {
             string n = _name;
-            for (int i = 1; Resources.Any(r => r.name == n); i++) n = _name + i;
+            for (int i = 1; Resources.Any(r => r.name == n); i++)
+            {
+                n = _name + i;
+            }
             return n;
         }
 
@@ -211,7 +214,10 @@ namespace SolbeTec.Resources
             var t = new Dictionary<ResourceBase, int>();
             var todo = new Queue<ResourceBase>(Resources);
             var seen = new HashSet<ResourceBase>(Resources);
-            foreach (var r in Resources) t[r] = 1;
+            foreach (var r in Resources)
+            {
+                t[r] = 1;
+            }
             while (todo.Count > 0)
             {
                 foreach (var x in todo.Dequeue().Targets())

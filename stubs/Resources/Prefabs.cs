@@ -65,8 +65,8 @@ namespace SolbeTec.Resources
         static readonly List<Action> sUnheard = new();
 
         public static void Changed() { lock (sCallbacks) sUnheard.AddRange(sCallbacks.Except(sUnheard)); }
-        public static void RegisterCallback(Action _a) { lock (sCallbacks) sCallbacks.Add(_a); }
-        public static void UnregisterCallback(Action _a) { lock (sCallbacks) { sCallbacks.Remove(_a); sUnheard.Remove(_a); } }
+        public static void RegisterCallback(Action _callback) { lock (sCallbacks) sCallbacks.Add(_callback); }
+        public static void UnregisterCallback(Action _callback) { lock (sCallbacks) { sCallbacks.Remove(_callback); sUnheard.Remove(_callback); } }
 
         public static void NotifyInterest()
         {
@@ -174,16 +174,22 @@ namespace SolbeTec.Resources
             var arcs = new DependencyArcs();
             var todo = new Queue<ResourceBase>(_roots);
             var seen = new HashSet<ResourceBase>(todo);
-            void Add(ResourceBase _a, ResourceBase _b, ResourceBase _next)
+            void Add(ResourceBase _from, ResourceBase _to, ResourceBase _next)
             {
-                if (!arcs.Arcs.Contains((_a, _b))) arcs.Arcs.Add((_a, _b));
+                if (!arcs.Arcs.Contains((_from, _to))) arcs.Arcs.Add((_from, _to));
                 if (seen.Add(_next)) todo.Enqueue(_next);
             }
             while (todo.Count > 0)
             {
                 var n = todo.Dequeue();
-                foreach (var t in n.Targets().Where(t => t.project.IsCollection)) Add(n, t, t);
-                foreach (var r in n.project.Resources.Where(r => r.Targets().Contains(n))) Add(r, n, r);
+                foreach (var t in n.Targets().Where(t => t.project.IsCollection))
+                {
+                    Add(n, t, t);
+                }
+                foreach (var r in n.project.Resources.Where(r => r.Targets().Contains(n)))
+                {
+                    Add(r, n, r);
+                }
             }
             return arcs;
         }
@@ -199,7 +205,10 @@ namespace SolbeTec.Resources
             while (todo.Count > 0)
             {
                 var n = todo.Dequeue();
-                foreach (var t in n.Targets().Where(t => t.project == n.project && !_res.Contains(t) && extra.Add(t))) todo.Enqueue(t);
+                foreach (var t in n.Targets().Where(t => t.project == n.project && !_res.Contains(t) && extra.Add(t)))
+                {
+                    todo.Enqueue(t);
+                }
             }
             return extra;
         }
@@ -249,6 +258,6 @@ namespace SolbeTec.Graph
     {
         public List<(SolbeTec.Resources.ResourceBase from, SolbeTec.Resources.ResourceBase to)> Arcs = new();
         public HashSet<SolbeTec.Resources.ResourceBase> ToHashSetOfAllNodes() => Arcs.SelectMany(a => new[] { a.from, a.to }).ToHashSet();
-        public bool ArcExistsFromTo(SolbeTec.Resources.ResourceBase _a, SolbeTec.Resources.ResourceBase _b) => Arcs.Contains((_a, _b));
+        public bool ArcExistsFromTo(SolbeTec.Resources.ResourceBase _from, SolbeTec.Resources.ResourceBase _to) => Arcs.Contains((_from, _to));
     }
 }

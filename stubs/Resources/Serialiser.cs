@@ -11,7 +11,7 @@ namespace SolbeTec.Resources.YYPSerialiser
 {
     public class SerialiserSettings
     {
-        public SerialiserSettings(bool _a, bool _b, object _c) { }
+        public SerialiserSettings(bool _resolveLinks, bool _resolveDependencies, object _context) { }
     }
 
     public class SerialisationLoadSuccess<T>
@@ -45,7 +45,7 @@ namespace SolbeTec.Resources.YYPSerialiser
         // Every prefab collection loaded so far (cleared when the project closes).
         public static readonly List<GMProject> Loaded = new();
 
-        public static PrefabMetadata LoadPrefabMetadataFile(string _path, bool _a, SerialiserSettings _s, object _d) =>
+        public static PrefabMetadata LoadPrefabMetadataFile(string _path, bool _strict, SerialiserSettings _settings, object _userData) =>
             File.Exists(_path) ? JsonConvert.DeserializeObject<PrefabMetadata>(File.ReadAllText(_path)) : null;
 
         public static GMProject FindCollection(string _link)
@@ -111,7 +111,7 @@ namespace SolbeTec.Resources.YYPSerialiser
 
         // Finds <id>-<version> under the local prefabs folder, then the environment one, loads it and what it links to,
         // and calls back before returning.
-        public static void AddPrefabProject(GMProject _current, string _link, PrefabCentralPaths _paths, SerialiserSettings _s, bool _b,
+        public static void AddPrefabProject(GMProject _current, string _link, PrefabCentralPaths _paths, SerialiserSettings _settings, bool _inBackground,
             Action<SerialisationLoadSuccess<GMProject>> _ok, Action<SerialisationLoadFailure> _fail)
         {
             var errors = new List<Exception>();
@@ -140,7 +140,7 @@ namespace SolbeTec.Resources.YYPSerialiser
         public static SerialiserFileIORedirect GetFileIOFunctions() => new() { Read = File.ReadAllBytes };
 
         public static (SerialiserFileId, ResourceBase)[] LoadAdditionalResources(GMProject _host, List<SerialiserFileIdAndContent> _images, PrefabCentralPaths _paths,
-            SerialiserSettings _s, SerialiserFileIORedirect _io) =>
+            SerialiserSettings _settings, SerialiserFileIORedirect _io) =>
             _images.Select(i => (i.FileId, GMProject.ReadResource(JObject.Parse(Encoding.UTF8.GetString(i.JsonFileContent)), i.FileId.RelPath, _host))).ToArray();
     }
 
@@ -163,10 +163,13 @@ namespace SolbeTec.Resources.YYPSerialiser
 
         public static void SetRelativeLinksToAbsolute(JsonTree _t, string _link)
         {
-            foreach (var o in RefObjects(_t.Root).Where(o => string.IsNullOrEmpty((string)o["link"])).ToList()) o["link"] = _link;
+            foreach (var o in RefObjects(_t.Root).Where(o => string.IsNullOrEmpty((string)o["link"])).ToList())
+            {
+                o["link"] = _link;
+            }
         }
 
-        public static LinksInFile LinksFromTree(JsonTree _t, bool _b) => new()
+        public static LinksInFile LinksFromTree(JsonTree _t, bool _includeRelative) => new()
         {
             PrefabLinksInFile = RefObjects(_t.Root).Where(o => !string.IsNullOrEmpty((string)o["link"])).Select(o => new LinkInFile
             {
