@@ -152,15 +152,10 @@ namespace SolbeTec.GUI.Gadgets
         }
     }
 
-    public class Button : GUIBase
+    // A gadget shown with a text label: buttons and checkboxes.
+    public class LabelledGadget : GUIBase
     {
         public Label LabelGadget = new();
-        public GUIFont LabelFont = new();
-        public bool Pressed;
-        public Colour IconColour;
-        public string Icon;
-        public WeakEventStruct<Action> OnButtonClick = new();
-        public WeakEventStruct<Action<bool>> OnButtonStateChange = new();
 
         public string Label
         {
@@ -177,11 +172,20 @@ namespace SolbeTec.GUI.Gadgets
         public override string ShownText => LabelGadget.Caption;
     }
 
-    public class CheckBox : GUIBase
+    public class Button : LabelledGadget
+    {
+        public GUIFont LabelFont = new();
+        public bool Pressed;
+        public Colour IconColour;
+        public string Icon;
+        public WeakEventStruct<Action> OnButtonClick = new();
+        public WeakEventStruct<Action<bool>> OnButtonStateChange = new();
+    }
+
+    public class CheckBox : LabelledGadget
     {
         bool mChecked;
         public bool ReadOnly;
-        public Label LabelGadget = new();
         public WeakEventStruct<Action<bool>> OnUpdated = new();
         public WeakEventStruct<Action<string>> OnValueChanged = new();
 
@@ -192,18 +196,6 @@ namespace SolbeTec.GUI.Gadgets
         public CheckBox(string _label)
         {
             Label = _label;
-        }
-
-        public string Label
-        {
-            get => LabelGadget.Caption;
-            set => LabelGadget.Caption = value;
-        }
-
-        public string LocalisedLabel
-        {
-            get => LabelGadget.LocalisationCaption;
-            set => LabelGadget.LocalisationCaption = value;
         }
 
         public bool Checked
@@ -221,8 +213,6 @@ namespace SolbeTec.GUI.Gadgets
         }
 
         public void SetChecked(bool _checked) => mChecked = _checked;
-
-        public override string ShownText => LabelGadget.Caption;
     }
 
     public class TextBox : GUIBase
