@@ -148,9 +148,10 @@ public class VersionDialogTests
         Assert.Contains("ComboBox \"2.0.0\"", output);
         var stamp = Regex.Match(output, "temp_Game_([0-9_]+)").Groups[1].Value;
         string temp = data.Path("temp_Game_" + stamp), backup = game + "_backup_" + stamp;
+        // the progress lines come from the GUI thread and fall anywhere among the pool thread's steps
         Assert.Contains($"log: Copy folder '{game}' to '{temp}'\nlog: Change links: All com.shapes to 2.0.0\n" +
             "log: Applied link change for com.shapes to 2.0.0 in 0 places. Success: False.\n" +
-            "log: Failed: Failed to apply link changes for com.shapes to 2.0.0.; undoing\n", output);
+            "log: Failed: Failed to apply link changes for com.shapes to 2.0.0.; undoing\n", Regex.Replace(output, "log: progress [^\n]*\n", ""));
         Assert.Contains("Label #message \"PrefabChangeVersionsChangesComplete\"", output);
         // the copy was undone; the original was never touched
         Assert.False(Directory.Exists(temp));
