@@ -216,6 +216,8 @@ public static class ChangeVersionsManager
       // Kick off the long task of changing links.
       Task.Run(async () =>
       {
+        // Set when a command throws; the runner has undone the commands before it by then.
+        Exception failure = null;
         try
         {
           Runner.RunSequence(commands, Runner.StandardTraceAction, (value, total) =>
@@ -231,14 +233,19 @@ public static class ChangeVersionsManager
               });
             });
         }
+        catch (Exception e)
+        {
+          failure = e;
+        }
         finally
         {
-          // Finish the progress bar and report completion.
+          // Finish the progress bar and report completion, or the failure.
           WindowManager.DoNowIfOnMainThreadOrDefer(() =>
           {
             IDE.WindowManager.UpdateProgressBar("Links", 1.0f, true);
             ConfirmDialog.ShowDialog("MessageDialog", _result => { Command.execute("close_project_ss"); },
-              "PrefabChangeVersionsChangesComplete", "PrefabChangeVersionsTitle");
+              failure == null ? "PrefabChangeVersionsChangesComplete" : "PrefabChangeVersionsChangesFailed", "PrefabChangeVersionsTitle",
+              null, true, -1, failure == null ? null : new[] { failure.Message });
           });
         }
       });

@@ -160,22 +160,36 @@ namespace SolbeTec.Plugins.PrefabPlugin
 
         public static void ApplyDeprecationRedirects(string yypPath, List<(string originalPackageName, string newPackageName)> desiredPackageVersions)
         {
-            // Pairs are applied in list order. If a later pair fails, the earlier pairs stay
-            // written to the .yyp and are not reverted here.
-            foreach((string originalPackageName, string newPackageName) in desiredPackageVersions)
+            // Pairs are applied in list order. If a pair fails, the project's files are put back as
+            // they were before the first pair, so a failure leaves the .yyp untouched.
+            Dictionary<string, string> originalFiles = System.IO.Directory.EnumerateFiles(FileIO.FolderName(yypPath), "*", System.IO.SearchOption.AllDirectories)
+                .Where(f => f.EndsWith(".yy") || f.EndsWith(".yyp") || f.EndsWith("yy.ghost.origin"))
+                .ToDictionary(f => f, System.IO.File.ReadAllText);
+            try
             {
-                (bool linkChangeSuccess, int linkChangeCount) = SolbeTec.Resources.YYPSerialiser.LinkSwizzle.ChangeLinkApplicator.ApplyLinkChangeByDirectScan(yypPath, originalPackageName, newPackageName);
-                (bool ghostLinkChangeSuccess, int ghostLinkChangeCount) = SolbeTec.Resources.YYPSerialiser.LinkSwizzle.ChangeGhostLinkApplicator.ApplyGhostLinkChange(yypPath, originalPackageName, newPackageName);
-
-                Trace.WriteLine($"Deprecation redirect {originalPackageName} -> {newPackageName}: changed {linkChangeCount} link(s) and {ghostLinkChangeCount} ghost link(s). Success: {(linkChangeSuccess & ghostLinkChangeSuccess)}.");
-
-                // Both link and ghost link changes always run for a pair before either failure is
-                // checked.
-                if (!linkChangeSuccess || !ghostLinkChangeSuccess)
+                foreach((string originalPackageName, string newPackageName) in desiredPackageVersions)
                 {
-                    throw new Exception($"Failed to apply deprecation link changes for {originalPackageName} -> {newPackageName}.");
-                }
+                    (bool linkChangeSuccess, int linkChangeCount) = SolbeTec.Resources.YYPSerialiser.LinkSwizzle.ChangeLinkApplicator.ApplyLinkChangeByDirectScan(yypPath, originalPackageName, newPackageName);
+                    (bool ghostLinkChangeSuccess, int ghostLinkChangeCount) = SolbeTec.Resources.YYPSerialiser.LinkSwizzle.ChangeGhostLinkApplicator.ApplyGhostLinkChange(yypPath, originalPackageName, newPackageName);
 
+                    Trace.WriteLine($"Deprecation redirect {originalPackageName} -> {newPackageName}: changed {linkChangeCount} link(s) and {ghostLinkChangeCount} ghost link(s). Success: {(linkChangeSuccess & ghostLinkChangeSuccess)}.");
+
+                    // Both link and ghost link changes always run for a pair before either failure is
+                    // checked.
+                    if (!linkChangeSuccess || !ghostLinkChangeSuccess)
+                    {
+                        throw new Exception($"Failed to apply deprecation link changes for {originalPackageName} -> {newPackageName}.");
+                    }
+
+                }
+            }
+            catch
+            {
+                foreach ((string file, string text) in originalFiles)
+                {
+                    System.IO.File.WriteAllText(file, text);
+                }
+                throw;
             }
         }
     }

@@ -350,9 +350,17 @@ namespace SolbeTec.Plugins.PrefabPlugin
 
                 foreach (string packageId in prefabsToReinstall)
                 {
-                    // The command's result is cast to Task<bool>; false counts as a failed
-                    // reinstall and is reported below.
-                    bool success = await (System.Threading.Tasks.Task<bool>)Command.execute("ReinstallPrefabCollectionAsync", packageId);
+                    // The command's result is cast to Task<bool>; false, an exception or no task
+                    // counts as a failed reinstall and is reported below.
+                    bool success;
+                    try
+                    {
+                        success = await (System.Threading.Tasks.Task<bool>)Command.execute("ReinstallPrefabCollectionAsync", packageId);
+                    }
+                    catch (Exception)
+                    {
+                        success = false;
+                    }
                     reinstallResultList.Add((packageId, success));
                 }
 

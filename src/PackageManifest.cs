@@ -152,7 +152,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
         private JobResultCallback m_resultCallback;
         private JobProgressCallback m_progressCallback;
 
-        public void VerifyManifest(string _filename, string _filePath, bool _bAllowMissingManifest, JobResultCallback _result, JobProgressCallback _progress)
+        public void VerifyManifest(string _filename, string _filePath, string _trustedPublicKey, bool _bAllowMissingManifest, JobResultCallback _result, JobProgressCallback _progress)
         {
             m_resultCallback = _result;
             m_progressCallback = _progress;
@@ -179,8 +179,9 @@ namespace SolbeTec.Plugins.PrefabPlugin
                             res = FileSystem.ReadXML(xmlFile, (_o, _d) => xmlDoc = (XmlDocument)_o).wait();
                             if (res == global::Core.CoreOS.FileAPI.FileError.Success)
                             {
-                                // Yay! found it
+                                // Yay! found it; the files are checked in its folder
                                 m_allowInvalidGmxMd5 = true;
+                                _filePath = filepath;
                                 break;
                             }
                         }
@@ -237,8 +238,8 @@ namespace SolbeTec.Plugins.PrefabPlugin
                 }
             }
 
-            // verify signature
-            if (!VerifySignature(signature, publicKey))
+            // verify signature; the key the manifest carries proves nothing unless it is the publisher's trusted key
+            if (publicKey != _trustedPublicKey || !VerifySignature(signature, publicKey))
             {
                 Log.WriteLine(eLog.ERROR, "Failed to verify manifest signature {0}", _filename);
                 _result(false, null);
@@ -331,6 +332,12 @@ namespace SolbeTec.Plugins.PrefabPlugin
         private void Md5PackageFiles(JobResultCallback _result)
         {
             int fileCount = m_packageFiles.Count;
+            bool bFailed = false;
+            if (fileCount == 0)
+            {
+                _result(true, null);
+                return;
+            }
             // create all the md5 hashes for each file
             foreach (ManifestEntry mf in m_packageFiles)
             {
@@ -349,7 +356,12 @@ namespace SolbeTec.Plugins.PrefabPlugin
                         else
                         {
                             Log.WriteLine(eLog.ERROR, "Md5PackageFiles error:{0}", str);
-                            _result(false, null);
+                            // the job fails once, however many files could not be read
+                            if (!bFailed)
+                            {
+                                bFailed = true;
+                                _result(false, null);
+                            }
                         }
                     }
                 );
@@ -460,6 +472,11 @@ namespace SolbeTec.Plugins.PrefabPlugin
             }
 
             bool bFailed = false;
+            if (fileCount == 0)
+            {
+                _result(true, null);
+                return;
+            }
             // check the files
             foreach (ManifestEntry entry in m_manifestFiles)
             {

@@ -206,6 +206,13 @@ namespace SolbeTec.Plugins.PrefabPlugin
             // disk.
             IDE.SaveProjectIncremental((_result, _serialiseException) =>
             {
+                // A failed save stops the export, which would read stale files, and is reported.
+                if (!_result)
+                {
+                    OnCreatePackageDone(false, _serialiseException?.Message);
+                    return;
+                }
+
                 JobQueue queue = new JobQueue();
 
                 queue.AddJob("ProjectTool", (_cb) =>

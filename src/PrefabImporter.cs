@@ -185,8 +185,8 @@ namespace SolbeTec.Plugins.PrefabPlugin
 
             List<string> ideInstances = PrefabManagerModule.GetIDEPrefabsUsed();
             // The comparison is case-insensitive on full paths, so any project that still needs
-            // this prefab keeps its folder.
-            foreach (GMProject dependency in ProjectInfo.Current.PrefabsTransitivelyNeeded())
+            // this prefab keeps its folder; with no project open, none does.
+            foreach (GMProject dependency in ProjectInfo.Current?.PrefabsTransitivelyNeeded() ?? Enumerable.Empty<GMProject>())
             {
                 string fullYYPDir = Path.GetFullPath(Path.GetDirectoryName(dependency.pathToYYP));
                 if (String.Compare(fullYYPDir, prefabFolder, StringComparison.InvariantCultureIgnoreCase) == 0)
@@ -319,8 +319,8 @@ namespace SolbeTec.Plugins.PrefabPlugin
             {
                 string prefabId = Path.GetFileNameWithoutExtension(filePath);
                 // Returning false cancels the uninstall before anything is removed if any prefab
-                // in the package is still needed by the user project or used by the IDE.
-                if (ProjectInfo.UserProject.PrefabsTransitivelyNeeded().Any(_x => _x.PackageIdAndVersionLink == prefabId))
+                // in the package is still needed by the user project, if one is open, or used by the IDE.
+                if (ProjectInfo.UserProject != null && ProjectInfo.UserProject.PrefabsTransitivelyNeeded().Any(_x => _x.PackageIdAndVersionLink == prefabId))
                     return false;
                 
                 if (ideInstances.Any(_x => _x == prefabId))

@@ -176,7 +176,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
 
             private PrefabItemList mOwner;
 
-            public int GridCompactLevel;
+            public int GridCompactLevel = -1;
 
             private bool IsFavourite()
             {
@@ -251,7 +251,8 @@ namespace SolbeTec.Plugins.PrefabPlugin
             public void Setup(PrefabTreeNode _item)
             {
                 mItem = _item;
-                // A reused gadget restyles only when its level differs from the owner's.
+                // A new gadget always takes the owner's level style; a reused one restyles only
+                // when its level differs from the owner's.
                 if (mOwner.GridCompactLevel != GridCompactLevel)
                 {
                     GridCompactLevel = mOwner.GridCompactLevel;
@@ -286,7 +287,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                     }
                     else
                     {
-                       mIconTTF = new IconTTF("soundeditor_icon_font", "au_icon_copyfile");
+                       mIconTTF = new IconTTF("soundeditor_icon_font", "au_icon_copyfile"){ VectorIconSizeDPI = kIconSizeDPI };
                     }
 
                     ImagePath = _item.ThumbnailImage;

@@ -385,12 +385,13 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 			LinkedPrefabDataDirty = true;
 			WindowManager.OnPostLayout.DoOnce(() =>
 			{
+				// Cleared before the rebuild, so a change raised during it queues a fresh
+				// callback, and before the closed-window guard, so a later window can queue one.
+				LinkedPrefabDataDirty = false;
+
 				// guard against the window being closed in between the trigger and the execution of this on-post-layout
 				if (mContentGrid.Destroyed) return;
 				
-				// Cleared before the rebuild, so a change raised during it queues a fresh
-				// callback.
-				LinkedPrefabDataDirty = false;
 				UpdateLinkedPrefabData();
 				// A (false, false) throw takes the forced branch in OnSortFilterChanged, so the
 				// list is rebuilt with the new used state.
@@ -961,7 +962,7 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 		{
 			var settings = new YYPSerialiser.SerialiserSettings(true, true, null);
 			// The load runs through the serialiser. The forced reference is added only in its
-			// success callback, and a failure adds nothing.
+			// success callback; a failure adds nothing and is shown to the user.
 			YYPSerialiser.Service.AddPrefabProject(ProjectInfo.Current, item.PackageMeta.PackageIdAndVersion, ProjectInfo.PrefabCentralPaths, settings, false, 
 				(YYPSerialiser.SerialisationLoadSuccess<GMProject> success) => 
 				{ 
@@ -969,6 +970,7 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 				},
 				(YYPSerialiser.SerialisationLoadFailure failure) => 
 				{
+					MessageDialog.ShowWarning("PackageMan_Title", failure.Exception?.Message);
 				});
 		}
 		else
@@ -978,7 +980,7 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 
 		UpdateLinkedPrefabData();
 		mSortFilter.OnSortFilterChanged.Throw(false, true);
-		toggleReference.LocalisedLabel = used != null ? "PrefabLibrary_RemoveLibraryReference" : "PrefabLibrary_AddLibraryReference";
+		toggleReference.LocalisedLabel = used != null ? "PrefabLibrary_AddLibraryReference" : "PrefabLibrary_RemoveLibraryReference";
 	}
 
 	void EditPrefabCollection(PrefabTreeNode item)
@@ -1023,9 +1025,8 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 			if (resource != null && isSuitableResourceType(resource))
 			{
 				string folderPath = (prefixFolder ?? resource.project.PackageIdAndVersion.Serialisation) + "/" + treeNodeItem.ParentNode.ItemKey;
-				// Each resource may be reached once; Dictionary.Add throws if the same resource is
-				// visited again.
-				resourceToPathDictionary.Add(resource, folderPath);
+				// A resource reached again, through a selected folder and itself, keeps its one path.
+				resourceToPathDictionary.TryAdd(resource, folderPath);
 			}
 			else
 			{

@@ -80,13 +80,14 @@ public class PrefabManagerModule: IProvideIDE, System.IDisposable, IShortcutCont
     }
 
     /// <summary>
-    /// Unsubscribes the same three handlers that Initialise added. It runs from both Dispose and
-    /// the finaliser.
+    /// Unsubscribes the same three handlers that Initialise added, once, and only for the live
+    /// instance that added them. It runs from both Dispose and the finaliser.
     /// </summary>
     private void Dispose(bool _alsoManaged)
     {
-        if (m_disposed)
+        if (m_disposed || Instance != this)
             return;
+        m_disposed = true;
         PackageMan.OnPackageCompleteUpdate.Remove(PrefabImporter.OnPackageUpdated);
         PackageMan.OnUninstallPackageBegin.Remove(OnPackageUninstallBegin);
         PackageMan.OnUninstallPackage.Remove(OnPackageUninstall);
@@ -309,11 +310,11 @@ public class PrefabManagerModule: IProvideIDE, System.IDisposable, IShortcutCont
             }
         }
         
-        // The filter-only caller gets just the effect and SDF package ids, without the usage scan
-        // below.
+        // The filter-only caller gets just the effect and SDF package ids, once each, without the
+        // usage scan below.
         if (_filtersOnly)
         {
-            return usedPrefabs;
+            return usedPrefabs.Distinct().ToList();
         }
         
         var usage = ProjectInfo.UserProject.ResourceUsageFrequencyTable(true).ToList();

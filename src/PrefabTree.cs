@@ -514,7 +514,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
 
 			void NodeRender(TimeSpan _deltatime, rect _contentArea)
 			{
-				bool bDrawn = true;
+				bool bDrawn = false;
 				
 				if (!string.IsNullOrEmpty(ImagePath))
 				{
@@ -528,15 +528,14 @@ namespace SolbeTec.Plugins.PrefabPlugin
 						    contentRect,
 						    Scene.eImageStretchAndAlignment.ABS_MIN,
 						    RendererTextureFlags.Clamp | RendererTextureFlags.Linear,
-						    RendererTextureMode.Minification | RendererTextureMode.Magnification) == CachedTextureManager.DrawImageFromFileResult.Failed)
+						    RendererTextureMode.Minification | RendererTextureMode.Magnification) != CachedTextureManager.DrawImageFromFileResult.Failed)
 					{
-						bDrawn = false;
+						bDrawn = true;
 					}
 				}
 
-				// A failed thumbnail load skips the icon too; with no thumbnail path, the font
-				// icon is drawn instead.
-				if (bDrawn && mIconTTF != null)
+				// With no thumbnail path, or when its load failed, the font icon is drawn instead.
+				if (!bDrawn && mIconTTF != null)
 				{
 					float contentWidth = _contentArea.h;
 
@@ -549,7 +548,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
 				{
 					// Positions the marker 0.75 × its size in from the right edge; at 14 DPI
 					// pixels that is 10.5 DPI pixels, converted to screen units.
-					var favIconXPos = _contentArea.w - (kFavouriteIconSizeDPI * 0.75f * DPIPixelToScreenConversion);
+					var favIconXPos = _contentArea.right - (kFavouriteIconSizeDPI * 0.75f * DPIPixelToScreenConversion);
 					var favIconYPos = _contentArea.top + (_contentArea.h * 0.5f);
 					mOwner.FavouriteIcon.Draw(favIconXPos, favIconYPos, true, mOwner.FavIconColour, 1.0f);
 				}

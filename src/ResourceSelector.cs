@@ -237,9 +237,9 @@ namespace SolbeTec.Plugins.PrefabPlugin
 			bool newProjectChecked = (m_newProjectCheckbox != null && m_newProjectCheckbox.Checked);
 
 			m_addButton.Deactivated = newProjectChecked || m_sourceTree.SelectedNodes == null || !m_sourceTree.SelectedNodes.Any();
-			m_addAllButton.Deactivated = newProjectChecked || m_sourceTree.Nodes == null || !m_sourceTree.Nodes.Any();
+			m_addAllButton?.Deactivated = newProjectChecked || m_sourceTree.Nodes == null || !m_sourceTree.Nodes.Any();
 			m_removeButton.Deactivated = newProjectChecked || m_destTree.SelectedNodes == null || !m_destTree.SelectedNodes.Any();
-			m_removeAllButton.Deactivated = newProjectChecked || m_destTree.Nodes == null || !m_destTree.Nodes.Any();
+			m_removeAllButton?.Deactivated = newProjectChecked || m_destTree.Nodes == null || !m_destTree.Nodes.Any();
 		}
 
 		private void NewProjectCheckUpdated(bool _bChecked)
@@ -882,7 +882,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
 						// A match found with a different type is not a replacement candidate. That
 						// resource is queued in m_renameResources and given a numbered name
 						// instead.
-						ResourceBase projectRes = proj.FindResourceByName(importRes.name, importRes.GetType());
+						ResourceBase projectRes = proj.FindResourceByName(importRes.name);
 
 						if (projectRes != null)
 						{

@@ -45,7 +45,7 @@ public class BringIntoGameTests
     public void CustomiseAsGhostsWritesLoadsAndSavesTheGhost()
     {
         using var data = new TestData();
-        data.Collection("com.test.solo", "1.0.0", "Solo", "Me", "scr_one:GMScript:", "scr_two:GMScript:");
+        data.Collection("com.test.solo", "1.0.0", "Solo", "Me", "scr_one:GMScript:", "scr_two:GMScript:Extra");
 
         string output = data.Run("event open_prefab_library", "node click Solo", "item rclick scr_one", "menu PrefabLibrary_GhostCustomiseItems", "show",
             "click button_sort", "click PrefabLibrary_Filter_OverriddenPrefabs", "show");
@@ -63,6 +63,11 @@ public class BringIntoGameTests
         string filtered = output.Split("> show").Last();
         Assert.Matches("item \"scr_one\"(\n +drawn:[^\n]*)*\n +drawn: icon prefablibrary_icon_font/icon_override-arrow", filtered.Replace("\r", ""));
         Assert.DoesNotContain("item \"scr_two\"", filtered);
+        Assert.DoesNotContain("xception", output);
+
+        // the collection and its own subfolder selected together reach scr_two twice, and still make the menu
+        output = data.Run("event open_prefab_library", "node dblclick Solo", "node rclick Solo,Extra", "show");
+        Assert.Contains("entry \"PrefabLibrary_DuplicateIntoProject\"", output);
         Assert.DoesNotContain("xception", output);
     }
 

@@ -82,11 +82,16 @@ public class LibraryWindowTests
     {
         using var data = new TestData();
         data.Collection("com.test.docs", "1.0.0", "Docs", "Dan", "nt_readme:GMNotes:");
+        data.Collection("com.test.bare", "1.0.0", "Bare", "Dan", "nt_other:GMNotes:");
         string image = data.Path("prefabs/com.test.docs-1.0.0/notes/nt_readme/nt_readme.png");
         data.Write(image, "png");
+        data.Write("prefabs/com.test.docs-1.0.0/com.test.docs-1.0.0.png", "png");
         var s = data.Run(Open, "node click Docs", "show", "item rclick nt_readme", "menu PrefabMetadataEditor_GetPrefabInformation", "show").Split("> show");
 
         Assert.Contains("drawn: image " + image + " drawn", s[1]);
+        // a tree row draws its collection's thumbnail, or the font icon where that fails
+        Assert.Matches("node 0 \"Docs\"[^\n]*\n +drawn: image [^\n]*docs-1.0.0.png drawn\n(?! +drawn)", s[1].Replace("\r", ""));
+        Assert.Matches("node 0 \"Bare\"\n +drawn: image [^\n]*bare-1.0.0.png failed\n +drawn: icon start_screen_icon_font/icon_G\n", s[1].Replace("\r", ""));
         Assert.Contains("Image #thumbnail\n      drawn: image " + image + " drawn", s[2].Replace("\r", ""));
     }
 

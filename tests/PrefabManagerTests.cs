@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using SolbeTec.Plugins.PrefabPlugin;
 
 namespace PrefabPlugin.Tests;
 
@@ -142,6 +143,20 @@ public class PrefabManagerTests
         Assert.True(Directory.Exists(data.Path("prefabs/" + TestData.MakerIdPrefix + "gm_effect_glow-1.0.0")));
         Assert.True(Directory.Exists(data.Path("prefabs/com.t.used-1.0.0")));
         Assert.True(Directory.Exists(data.Path("store/com.used")));
+
+        // disposing a deactivated second manager leaves the live one's hooks
+        output = VersionDialogTests.InHost(data, _ =>
+        {
+            var second = new PrefabManagerModule();
+            second.Initialise(new SolbeTec.Plugins.ModulePackage { WindowManager = SolbeTec.IDE.WindowManager, Params = Array.Empty<object>() });
+            second.Dispose();
+        }, "package uninstall com.used", "show");
+        Assert.Contains("package uninstall refused: com.used", output);
+
+        // with no project open, nothing holds them
+        output = data.Run("command close_project_ss", "package uninstall com.used", "show");
+        Assert.Contains("prefab uninstalled: com.t.used-1.0.0", output);
+        Assert.False(Directory.Exists(data.Path("prefabs/com.t.used-1.0.0")));
     }
 
     [Fact]

@@ -40,7 +40,7 @@ public class VersionDialogTests
     }
 
     /// <summary>Runs the host in this process: _first runs on its main thread before the console lines.</summary>
-    static string InHost(TestData _data, Action<TextWriter> _first, params string[] _lines)
+    internal static string InHost(TestData _data, Action<TextWriter> _first, params string[] _lines)
     {
         var output = new StringWriter();
         string cwd = Directory.GetCurrentDirectory();
@@ -152,7 +152,8 @@ public class VersionDialogTests
         Assert.Contains($"log: Copy folder '{game}' to '{temp}'\nlog: Change links: All com.shapes to 2.0.0\n" +
             "log: Applied link change for com.shapes to 2.0.0 in 0 places. Success: False.\n" +
             "log: Failed: Failed to apply link changes for com.shapes to 2.0.0.; undoing\n", Regex.Replace(output, "log: progress [^\n]*\n", ""));
-        Assert.Contains("Label #message \"PrefabChangeVersionsChangesComplete\"", output);
+        Assert.Contains("Label #message \"PrefabChangeVersionsChangesFailed Failed to apply link changes for com.shapes to 2.0.0.\"", output);
+        Assert.DoesNotContain("PrefabChangeVersionsChangesComplete", output);
         // the copy was undone; the original was never touched
         Assert.False(Directory.Exists(temp));
         Assert.False(Directory.Exists(backup));
@@ -194,7 +195,7 @@ public class VersionDialogTests
     }
 
     [Fact]
-    public void DeprecatedVersionsFailureShowsTheErrorAndCancelsKeepingWhatWasWritten()
+    public void DeprecatedVersionsFailureShowsTheErrorAndCancelsPuttingBackWhatWasWritten()
     {
         using var data = DeprecationData("not json");
 
@@ -205,8 +206,9 @@ public class VersionDialogTests
         Assert.Single(Regex.Matches(output, "cancelled"));
         Assert.DoesNotContain("applied", output);
         Assert.DoesNotContain("com.fx", output.Split("> click button_yes").Last());
-        // the links were rewritten before the ghost links failed, and stay so
-        Assert.Contains("com.new-1.0.0", Read(data, "Game/objects/obj_player/obj_player.yy"));
+        // the links were rewritten before the ghost links failed, and are put back
+        Assert.Contains("com.old-1.0.0", Read(data, "Game/objects/obj_player/obj_player.yy"));
+        Assert.Contains("com.old-1.0.0", Read(data, "Game/Game.yyp"));
     }
 
     [Fact]
@@ -251,6 +253,12 @@ public class VersionDialogTests
         output = data.Run("click Try re-installing com.gone-1.0.0", "click apply_button", "show", "click button_ok", "show");
         Assert.Contains("Label #message \"PrefabLib_ReinstallPrefab_Fail com.gone-1.0.0\"", output);
         Assert.DoesNotContain("missing links", output.Split("> click button_ok")[0]);
+        Assert.Contains("log: missing links: close", output);
+
+        // so is a reinstall that throws: the store's package list turned unreadable after the dialog opened
+        output = data.RunPaused(new[] { "click Try re-installing com.gone-1.0.0" }, () => data.Write("store/pkg/package.json", "not json"),
+            "click apply_button", "show", "click button_ok", "show");
+        Assert.Contains("Label #message \"PrefabLib_ReinstallPrefab_Fail com.gone-1.0.0\"", output);
         Assert.Contains("log: missing links: close", output);
 
         // nothing the store knows: a yes/no dialog; No closes

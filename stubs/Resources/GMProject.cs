@@ -120,8 +120,7 @@ namespace SolbeTec.Resources
 
         public List<ResourceBase> GetResourcesByType<T>() => Resources.Where(r => r is T).ToList();
 
-        public ResourceBase FindResourceByName(string _name, Type _type = null) =>
-            Resources.FirstOrDefault(r => r.name == _name && (_type == null || r.GetType() == _type)) ?? Resources.FirstOrDefault(r => r.name == _name);
+        public ResourceBase FindResourceByName(string _name) => Resources.FirstOrDefault(r => r.name == _name);
 
         public ResourceBase FindByPath(string _path) => Resources.FirstOrDefault(r => r.path == _path);
 
