@@ -57,7 +57,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
         {
             // The images were already redirected, so no further link resolution is requested while
             // loading.
-            var noResolutionNecessesary = new SerialiserSettings(false, false, null);
+            var noResolutionNecessary = new SerialiserSettings(false, false, null);
 
             var yyFileImages = job.updatedYYFileImagesWithLinkRedirections.Select(tuple => tuple.Item2)
                                       .ToList();
@@ -80,15 +80,15 @@ namespace SolbeTec.Plugins.PrefabPlugin
             }
 
             var newGhostInstances = Service.LoadAdditionalResources(hostProject, yyFileImages,
-                                                                    prefabCentralPaths, noResolutionNecessesary,
+                                                                    prefabCentralPaths, noResolutionNecessary,
                                                                     serialiserFileSystemAccessFunctions);
 
             string rootPrefabsFolderName = Language.GetString("PrefabLibrary_Folder_CustomisedPrefabItems");
             string dependenciesFolderName = Language.GetString("PrefabLibrary_Folder_CustomisedPrefabItemsDependencies");
             string assetBrowserPathFor(ResourceBase prefabRes)
             {
-                var prefabGMObject = prefabRes.project.mPrefabMetadata.DisplayName;
-                var path = $"{rootPrefabsFolderName}/{prefabGMObject}/{subfolderNameOf(prefabRes)}";
+                var prefabDisplayName = prefabRes.project.mPrefabMetadata.DisplayName;
+                var path = $"{rootPrefabsFolderName}/{prefabDisplayName}/{subfolderNameOf(prefabRes)}";
 
                 return path;
             }

@@ -59,7 +59,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
             CloseMessageDialog();
 
             string exportTabLabel = "Prefabs_CreatePackage";
-            string marketplaceTabLabel = "CreatePrefabPackage";
+            string createPackageLayoutName = "CreatePrefabPackage";
 
             if (m_activeTab != null && !m_activeTab.Destroyed)
             {
@@ -95,7 +95,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
             });
 
             // Load the package creation layout and put it into the panel of the Export tab
-            List<IGadget> createPackageLayout = m_windowMan.CreateLayout(marketplaceTabLabel);
+            List<IGadget> createPackageLayout = m_windowMan.CreateLayout(createPackageLayoutName);
             GUIBase createPackagePanel = m_activeTab.TabPanel;
 
             foreach (IGadget gadget in createPackageLayout)

@@ -234,7 +234,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                 // generic error dialog is shown.
                 if (!String.IsNullOrEmpty(_prefabId))
                 {
-                    DataGraphEditorCloseDialog(_prefabId, errorMessage);
+                    ShowPrefabExtractErrorDialog(_prefabId, errorMessage);
                 }
                 else
                 {
@@ -247,7 +247,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
         /// Reuses the open dialog and keeps one label per prefab id; a repeated error for the same
         /// id replaces that label's text instead of adding rows.
         /// </summary>
-        private static void DataGraphEditorCloseDialog(string _prefabId, string errorMessage)
+        private static void ShowPrefabExtractErrorDialog(string _prefabId, string errorMessage)
         {
             if (msExtractErrorDialog == null)
             {

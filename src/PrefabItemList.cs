@@ -57,9 +57,9 @@ namespace SolbeTec.Plugins.PrefabPlugin
             OnSortFilterChanged(true, true);
         }
 
-        public void NavigateToFolderOnDoubleClick(PrefabTreeNode mItem)
+        public void NavigateToFolderOnDoubleClick(PrefabTreeNode _item)
         {
-            PrefabLibraryModule.NavigateToFolderOnDoubleClick(mItem);
+            PrefabLibraryModule.NavigateToFolderOnDoubleClick(_item);
         }
 
         public override void Destroy()

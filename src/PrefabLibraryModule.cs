@@ -2207,8 +2207,8 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
         UserPrefs.WindowInfo windowInfo = new UserPrefs.WindowInfo("Window");
         // Expects the "PrefabLibrary" element that SaveProjectLayout writes, holding a "Window"
         // child.
-        XmlNode windowWedge = _xmlNode.SelectSingleNode("Window");
-        if (windowInfo.LoadLayout(windowWedge) != null)
+        XmlNode windowNode = _xmlNode.SelectSingleNode("Window");
+        if (windowInfo.LoadLayout(windowNode) != null)
         {
             m_window.Left = windowInfo.left;
             m_window.Top = windowInfo.top;

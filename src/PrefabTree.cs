@@ -213,7 +213,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
 		/// children: RootOnly, ParentUsed or ChildrenAllowed. Setting ChildrenAllowed lets
 		/// descendants pass tests that would reject any other child.
 		/// </summary>
-		private bool FilterFunc(object userNotesObject, PrefabTreeNode _node, ref uint _parent)
+		private bool FilterFunc(object _filterState, PrefabTreeNode _node, ref uint _parent)
 		{
 			//favourites
 			if (m_sortFilter.Favourites && _parent == (uint)PrefabTreeNode.FilterParentFlags.RootOnly)
@@ -285,7 +285,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
 				
 				// Only valid when GhostCustomisedPrefabs is set, because StartFilterTreeFunc then
 				// supplies this delegate.
-				var isGhostedBy = ((Func<ResourceBase, bool>)userNotesObject).Invoke(_node.Asset);
+				var isGhostedBy = ((Func<ResourceBase, bool>)_filterState).Invoke(_node.Asset);
 				
 				//child node, with a used parent
 				if (_parent == (uint)PrefabTreeNode.FilterParentFlags.ParentUsed)
@@ -396,7 +396,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
 		/// </summary>
 		public ImmutableArray<PrefabTreeNode> BuildFilterNodeList(ImmutableArray<PrefabTreeNode> _amalgamList)
 		{
-			var userNotesObject = StartFilterTreeFunc();
+			var filterState = StartFilterTreeFunc();
 
 			void buildFilterList(IList<PrefabTreeNode> rootList, List<PrefabTreeNode> accumulator, uint _parentFlag)
 			{
@@ -405,7 +405,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                 	// Each sibling starts from the flag its parent received, so one sibling's
                 	// change never leaks to the next.
                 	var newParentFlag = _parentFlag;
-                    var b = FilterFunc(userNotesObject, node, ref newParentFlag);
+                    var b = FilterFunc(filterState, node, ref newParentFlag);
                     if (b)
                     {
                         accumulator.Add(node);
