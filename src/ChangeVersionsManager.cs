@@ -228,7 +228,7 @@ public static class ChangeVersionsManager
               {
                 // Dividing by total + 1 keeps the bar below full until the finally block sets 1.0,
                 // e.g. 3 of 4 gives 0.6. It also avoids dividing by zero when total is 0.
-                var pc = (float)value / (float)(total + 1);
+                var pc = (float)value / (total + 1);
                 IDE.WindowManager.UpdateProgressBar("Links", pc, true);
               });
             });

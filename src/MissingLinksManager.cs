@@ -288,14 +288,8 @@ namespace SolbeTec.Plugins.PrefabPlugin
             // An ordinal sort on the referrer path before GroupBy gives each referring file a
             // single block, in sorted order.
             foreach (IGrouping<string, LookupFailDecisionMessage> grouping in resourcesNulledOut
-                .OrderBy(delegate (LookupFailDecisionMessage i)
-                {
-                    return i.ReferrerPath;
-                }, StringComparer.Ordinal)
-                .GroupBy(delegate (LookupFailDecisionMessage i)
-                {
-                    return i.ReferrerPath;
-                }))
+                .OrderBy(i => i.ReferrerPath, StringComparer.Ordinal)
+                .GroupBy(i => i.ReferrerPath))
             {
                 stringBuilder.AppendLine(grouping.Key);
 

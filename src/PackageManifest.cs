@@ -79,7 +79,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                     if (_bSuccess)
                     {
                         // report progress
-                        float progress = (float)((m_jobCount - m_jobs.Count) * 100.0f / m_jobCount);
+                        float progress = (m_jobCount - m_jobs.Count) * 100.0f / m_jobCount;
                         if (m_progressCallback != null)
                             m_progressCallback(progress);
 
@@ -486,7 +486,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                         if (_success)
                         {
                             string strData = _data as string;
-                            if (!(strData).Equals(entry.md5, StringComparison.OrdinalIgnoreCase))
+                            if (!strData.Equals(entry.md5, StringComparison.OrdinalIgnoreCase))
                             {
                                 if (!m_allowInvalidGmxMd5 || !entry.filename.EndsWith(".gmx"))
                                 {

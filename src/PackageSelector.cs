@@ -91,7 +91,6 @@ internal class PackageSelector
     {
         var prefs = PreferencesManager.Get<CertificatePreferences>();
         var strCertLocation = prefs.CertSettings.CertificateFile;
-        _ = prefs.CertSettings.CertificatePassword;
         if (string.IsNullOrEmpty(strCertLocation))
         {
             return false;

@@ -388,7 +388,6 @@ namespace SolbeTec.Plugins.PrefabPlugin
             while (true)
             {
                 var ToMove = new HashSet<ResourceBase>();
-                var ToMove2 = new HashSet<ResourceBase>();
 
                 foreach (var sLink in thoseThatCanRemainAsForeignLinks)
                 {
@@ -397,17 +396,15 @@ namespace SolbeTec.Plugins.PrefabPlugin
                         if (arcs.ArcExistsFromTo(sLink, orgTakeOut))
                         {
                             ToMove.Add(sLink);
-                            ToMove2.Add(sLink);
                         }
                     }
                 }
 
-                // An empty ToMove means the sets are stable. ToMove and ToMove2 always receive the
-                // same items.
+                // An empty ToMove means the sets are stable.
                 if (0 == ToMove.Count)
                     break;
 
-                thoseThatMustBeGhosts = thoseThatMustBeGhosts.Union(ToMove2).ToHashSet();
+                thoseThatMustBeGhosts = thoseThatMustBeGhosts.Union(ToMove).ToHashSet();
                 thoseThatCanRemainAsForeignLinks = thoseThatCanRemainAsForeignLinks.Except(ToMove).ToHashSet();
             }
 

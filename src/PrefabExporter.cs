@@ -179,11 +179,10 @@ namespace SolbeTec.Plugins.PrefabPlugin
 
             fileDialog.Filters.Add(new Tuple<string, string>(Language.GetString("FileFilter_AssetPackage"), "*.yymps"));
             fileDialog.FileName = defaultFileName;
-            fileDialog.InitialDirectory = MacroExpansion.Expand(ProjectInfo.PrefabCentralPaths.EnvironmentPackagesFolderPath); ;
+            fileDialog.InitialDirectory = MacroExpansion.Expand(ProjectInfo.PrefabCentralPaths.EnvironmentPackagesFolderPath);
             fileDialog.ShowDialog((_result, _userData) =>
             {
-                string filename = _result as string;
-                m_localPackageSavePath = filename;
+                m_localPackageSavePath = _result as string;
 
                 _onComplete();
             });

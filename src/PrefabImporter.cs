@@ -193,8 +193,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                     return;
             }
             
-            string prefabIdToTest = Path.GetFileNameWithoutExtension(prefabFile);
-            if (ideInstances.Any(_x => _x == prefabIdToTest))
+            if (ideInstances.Any(_x => _x == prefabId))
                 return;
             
             try

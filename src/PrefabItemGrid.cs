@@ -44,7 +44,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
         /// Wires up the sort and filter notifications and runs them once, so SortItems is set
         /// before the first SortFilterItems call.
         /// </summary>
-        public PrefabItemGrid(SortFilterParams _sortFilter) : base((true))
+        public PrefabItemGrid(SortFilterParams _sortFilter) : base(true)
         {
             StyleManager.Set(this, "prefablib_list_style");
             mSortFilter = _sortFilter;
@@ -200,7 +200,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                 {
                     // A root folder, one with no parent, gets a different icon from nested
                     // folders.
-                    if((_item.ParentNode == null))
+                    if (_item.ParentNode == null)
                     {
                         mIconTTF = new IconTTF("start_screen_icon_font","icon_G");
                     }
@@ -254,7 +254,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                 var result = CachedTextureManager.DrawImageFromFileResult.DrewNothing;
                 if (!string.IsNullOrEmpty(mImagePath))
                 {
-                    float padding = ((float)4)*factor;
+                    float padding = 4f*factor;
                     rect image_rect = new rect(_contentArea.left + padding, _contentArea.top + padding, area.w - padding*2, area.h - padding*2, true);
                     result = Scene.DrawImageFromFile(mImagePath,
                                                                 image_rect,
@@ -273,10 +273,10 @@ namespace SolbeTec.Plugins.PrefabPlugin
                         // replaced, so later renders try that path first.
                         mImagePath = FileIO.PathCombine(FileIO.FolderName(anobject.spriteId.project.pathToYYP), anobject.spriteId.GetDirectory(), anobject.spriteId.GetCompositePaths()[0]);
                         
-                        float padding = ((float)4)*factor;
+                        float padding = 4f*factor;
                         rect image_rect = new rect(_contentArea.left + padding, _contentArea.top + padding, area.w - padding*2, area.h - padding*2, true);
                         result = Scene.DrawImageFromFile(mImagePath,
-                            (image_rect),
+                            image_rect,
                             Scene.eImageStretchAndAlignment.FitCenter);
                     }
                     else if(mIconTTF != null)
@@ -284,14 +284,14 @@ namespace SolbeTec.Plugins.PrefabPlugin
                         Core.Utils.Colour colour = PrefabItemList.GetTTFIconColourForResource(mItem.Asset, result);
                         // The icon fills two-thirds of the cell width; for a 115 DPI-pixel wide
                         // cell that is about 75.
-                        mIconTTF.VectorIconSizeDPI = (int)((((float)area.w) * 0.66f) * ScreenToDPIPixelConversion);
+                        mIconTTF.VectorIconSizeDPI = (int)(area.w * 0.66f * ScreenToDPIPixelConversion);
                         mIconTTF.Draw(_contentArea.x+(area.w * 0.5f), _contentArea.y+(area.h * 0.5f), true, colour);
                     }
                 }
 
                 if (IsFavourite())
                 {
-                    float padding = ((float)4) * factor;
+                    float padding = 4f * factor;
                     float x = _contentArea.x + padding;
                     float y = _contentArea.y + padding;
                     mOwner.FavouriteIcon.Draw(x, y, false, mOwner.FavouriteIconColour);
@@ -299,7 +299,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
 
                 if(IsGhosted() == true)
                 {
-                    float padding = ((float)4) * factor;
+                    float padding = 4f * factor;
                     // Places the 16 DPI-pixel override marker 4 pixels in from the top-right
                     // corner.
                     float x = _contentArea.x + _contentArea.w - padding - (16*factor);

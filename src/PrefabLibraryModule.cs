@@ -298,8 +298,8 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 						var found = mPrefabListView?.SourceList.FirstOrDefault(_node => _node?.Asset == assetToSelect);
 						if (found != null)
 						{
-							mPrefabListView!.ClearSelection();
-							mPrefabListView!.SelectItem(found);
+							mPrefabListView.ClearSelection();
+							mPrefabListView.SelectItem(found);
 						}
 					}
 				}
@@ -349,7 +349,7 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 		{
 			if (AllCollections?.Contains(prefab.project) == false)
 			{
-				AllCollections.Add((GMProject)prefab.project);
+				AllCollections.Add(prefab.project);
 			}
 			
 			// Recents are matched by name only. Every current prefab whose name matches a recent
@@ -426,9 +426,9 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 		mZoomSlider = m_window.FindGadget<ZoomSlider>("zoom_slider");
 		mZoomSlider.RequestDisabled = true;
 		
-		mZoomSlider.OnZoomFactorChange.DoEveryTime(((int _zoomFactor) =>
+		mZoomSlider.OnZoomFactorChange.DoEveryTime((int _zoomFactor) =>
 		{
-		}));
+		});
 
 		// load tree panel layout xml, add it to main content grid (as a panel)
 		gadgets = m_ide.WindowManager.CreateLayout("PrefabLib_TreePanel");
@@ -769,21 +769,18 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 				}
 				else
 				{
-					resource = item.Asset;
 					if (resource is GMNotes note)
 					{
 						mItemContextMenu.AddLocalisedEntry("Button_Preview", () => Command.execute("open_note_editor", new List<GMNotes> {note}));
 					}
 					else
 					{
-						resource = item.Asset;
 						if (resource is GMShader shader)
 						{
 							mItemContextMenu.AddLocalisedEntry("Button_Preview", () => Command.execute("open_shader_editor", new List<GMShader> {shader}));
 						}
 						else
 						{
-							resource = item.Asset;
 							if (resource is GMScript script)
 							{
 								mItemContextMenu.AddLocalisedEntry("Button_Preview", () => Command.execute("open_script_editor", new List<GMScript> {script}));
@@ -1867,7 +1864,7 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 				{
 					WindowManager.OnPostLayout.DoOnce(() =>
 					{
-						if ((mEmptyLibraryDescription != null))
+						if (mEmptyLibraryDescription != null)
 						{
 							mEmptyLibraryDescription.LocalisationCaption = "Prefab_Library_loading_description";
 						}

@@ -237,15 +237,13 @@ public class PrefabManagerModule: IProvideIDE, System.IDisposable, IShortcutCont
     {
         // For example, scope "ide" looks for bundled prefabs under ./packages/ide.
         string scopePath = FileIO.PathCombine("./packages", scope);
-        var prefabsToInstall = PrefabImporter.GetBundledPrefabsToInstall(scopePath, true);
-        return prefabsToInstall;
+        return PrefabImporter.GetBundledPrefabsToInstall(scopePath, true);
     }
 
     [PluginFunction("FindPrefabFilesInPackage", "", "", "function")]
     public static IReadOnlyList<string> FindPrefabFilesInPackage(InstalledPackage package)
     {
-        var prefabsInPackageToInstall = PrefabImporter.FindPrefabFilesInPackage(package);
-        return prefabsInPackageToInstall;
+        return PrefabImporter.FindPrefabFilesInPackage(package);
     }
     
     [PluginFunction("ExtractPrefabFileToPrefabFolder", "", "", "function")]

@@ -405,8 +405,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                 	// Each sibling starts from the flag its parent received, so one sibling's
                 	// change never leaks to the next.
                 	var newParentFlag = _parentFlag;
-                    var b = FilterFunc(filterState, node, ref newParentFlag);
-                    if (b)
+                    if (FilterFunc(filterState, node, ref newParentFlag))
                     {
                         accumulator.Add(node);
                     }
