@@ -135,7 +135,7 @@ namespace SolbeTec.Plugins.PrefabPlugin
                 
                     // Refresh runs only after every extraction call has returned, so the library
                     // reloads once per update.
-                    Command.execute("refresh_prefabs");
+                    Command.execute(PrefabManagerModule.RefreshDataCommand);
                 }
                 catch (Exception e)
                 {

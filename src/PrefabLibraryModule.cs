@@ -522,8 +522,8 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 		mEmptyLibraryDescription = mEmptyLibraryGadget.FindGadget<Label>("prefab_library_empty_description");
 
 		// information about this window, lets restore some settings from a previous session
-		mLayoutType = PreferencesManager.Get<eLayoutType>("cloud.PrefabLibrary.layoutType");
-		mbGridView = PreferencesManager.Get<eListViewType>("cloud.PrefabLibrary.listViewType") == eListViewType.Grid;
+		mLayoutType = PreferencesManager.Get<eLayoutType>(PrefabPluginSettings.LayoutTypePref);
+		mbGridView = PreferencesManager.Get<eListViewType>(PrefabPluginSettings.ListViewTypePref) == eListViewType.Grid;
 		
 		SetLayoutType(mLayoutType);
 		SetGridView(mbGridView);
@@ -1737,7 +1737,7 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
         );
     }
 
-    [PluginFunction("refresh_prefabs", null, null, "command", null)]
+    [PluginFunction(PrefabManagerModule.RefreshDataCommand, null, null, "command", null)]
 	public void RefreshData()
 	{
 		if (m_window == null)
@@ -2254,12 +2254,12 @@ public class PrefabLibraryModule : IProvideIDE, IDisposable, IShortcutContext
 	    PackageMan.OnUninstallPackage.Remove(OnUninstallPackage);
 	    RemoteResourceTracker.UnregisterCallback(OnRemoteResourcesChanged);
 	    WindowManager.OnEndDrag.Remove(OnEndDrag);
-        eLayoutType layoutTypeSaved = PreferencesManager.Get<eLayoutType>("cloud.PrefabLibrary.layoutType");
-        eListViewType listViewTypeSaved = PreferencesManager.Get<eListViewType>("cloud.PrefabLibrary.listViewType");
+        eLayoutType layoutTypeSaved = PreferencesManager.Get<eLayoutType>(PrefabPluginSettings.LayoutTypePref);
+        eListViewType listViewTypeSaved = PreferencesManager.Get<eListViewType>(PrefabPluginSettings.ListViewTypePref);
         if (layoutTypeSaved != LayoutType || listViewTypeSaved == eListViewType.Grid != mbGridView)
         {
-            PreferencesManager.Set<eLayoutType>("cloud.PrefabLibrary.layoutType", LayoutType);
-            PreferencesManager.Set<eListViewType>("cloud.PrefabLibrary.listViewType", mbGridView ? eListViewType.Grid : eListViewType.List);
+            PreferencesManager.Set<eLayoutType>(PrefabPluginSettings.LayoutTypePref, LayoutType);
+            PreferencesManager.Set<eListViewType>(PrefabPluginSettings.ListViewTypePref, mbGridView ? eListViewType.Grid : eListViewType.List);
             PreferencesManager.Save("${user_directory}", true);
         }
         
