@@ -89,13 +89,13 @@ namespace SolbeTec.Plugins.PrefabPlugin
         
         protected override IEnumerable<PrefabTreeNode> SortFilterItems(IEnumerable<PrefabTreeNode> _in)
         {
-            var temp = SortItems.Invoke(_in);
-            if (temp == null) return null;
+            var sorted = SortItems.Invoke(_in);
+            if (sorted == null) return null;
 
             // Filter and effect packages are shown only when FilterEffectPrefabs is true; every
             // other package is shown only when it is false, so the two groups never appear
             // together.
-            return temp.Where(_x => (_x.PackageId.StartsWith("io.gamemaker.gm_filter") || _x.PackageId.StartsWith("io.gamemaker.gm_effect"))
+            return sorted.Where(_x => (_x.PackageId.StartsWith("io.gamemaker.gm_filter") || _x.PackageId.StartsWith("io.gamemaker.gm_effect"))
                                         ? mSortFilter.FilterEffectPrefabs
                                         : !mSortFilter.FilterEffectPrefabs);
         }
